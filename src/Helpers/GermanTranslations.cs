@@ -1,0 +1,308 @@
+namespace ADGroupManagerWeb.Helpers;
+
+/// <summary>
+/// Enthaelt die deutschen Uebersetzungen aller UI-Strings des AD-Gruppenmanagers.
+/// Keys entsprechen exakt den Keys aus LanguageStrings.cs.
+/// Die Webkeys-Sektion mit neuen/geaenderten nav.*, label.* und msg.* Keys steht am Ende.
+/// </summary>
+public static class GermanTranslations
+{
+    public static Dictionary<string, string> Translations = new()
+    {
+        // ─── Common / Button labels ───
+        { "btn.add_members", "Mitglieder hinzufügen" },
+        { "btn.remove_members", "Mitglieder entfernen" },
+        { "btn.save", "Speichern" },
+        { "btn.cancel", "Abbrechen" },
+        { "btn.export_excel", "Nach Excel exportieren" },
+        { "btn.export_pdf", "Nach PDF exportieren" },
+        { "btn.reset_columns", "Spalten zurücksetzen" },
+        { "msg.confirm_remove", "Sind Sie sicher, dass Sie diese {0} Mitglieder aus '{1}' entfernen möchten?" },
+        { "msg.save_success", "Änderungen erfolgreich gespeichert!" },
+        { "msg.no_items_selected", "Keine Elemente ausgewählt" },
+        { "msg.operation_failed", "Operation fehlgeschlagen: {0}" },
+
+        // ─── Login Page ───
+        { "login.heading", "Melden Sie sich mit Ihrem Active Directory-Benutzer an" },
+        { "login.domain", "Domäne" },
+        { "login.username", "Benutzername" },
+        { "login.password", "Passwort" },
+        { "login.btn_login", "Anmelden" },
+        { "login.msg_session_expired", "Sitzung abgelaufen!" },
+        { "login.msg_invalid_credentials", "Ungültiger Benutzername oder Passwort" },
+        { "login.msg_auth_failed", "Authentifizierung fehlgeschlagen. Bitte versuchen Sie es erneut." },
+
+        // ─── Self-Service Page ───
+        { "btn.configure_columns", "Spalten" },
+        { "login.logout_success", "Erfolgreich abgemeldet!" },
+        { "login.logout_link", "Abmelden" },
+
+        // ─── Group Fields (for field selection dropdown) ───
+        { "field.group.name", "Name" },
+        { "field.group.displayname", "Anzeigename" },
+        { "field.group.description", "Beschreibung" },
+        { "field.group.distinguishedname", "Eindeutiger Name" },
+        { "field.group.email", "E-Mail" },
+        { "field.group.grouptype", "Gruppentyp" },
+        { "field.group.groupscope", "Gruppenbereich" },
+        { "field.group.directmembercount", "Mitglieder" },
+        { "field.group.created", "Erstellt" },
+        { "field.group.modified", "Geändert" },
+        { "field.group.managedby", "Verwaltet von" },
+        { "field.group.info", "Notizen" },
+
+        // ─── Member Fields (for field selection dropdown) ───
+        { "field.member.name", "Name" },
+        { "field.member.username", "Benutzername" },
+        { "field.member.firstname", "Vorname" },
+        { "field.member.lastname", "Nachname" },
+        { "field.member.displayname", "Anzeigename" },
+        { "field.member.distinguishedname", "Eindeutiger Name" },
+        { "field.member.description", "Beschreibung" },
+        { "field.member.domainname", "Domänenname" },
+        { "field.member.office", "Büro" },
+        { "field.member.jobtitle", "Berufsbezeichnung" },
+        { "field.member.department", "Abteilung" },
+        { "field.member.company", "Unternehmen" },
+        { "field.member.division", "Abteilung" },
+        { "field.member.manager", "Manager" },
+        { "field.member.employeeid", "Mitarbeiter-ID" },
+        { "field.member.employeenumber", "Mitarbeiternummer" },
+        { "field.member.type", "Typ" },
+        { "field.member.accountstatustext", "Kontostatus" },
+        { "field.member.email", "E-Mail" },
+        { "field.member.telephonenumber", "Telefonnummer" },
+
+        // ─── Fullpage Add Members Page ───
+        { "label.add_members_title", "Mitglieder hinzufügen" },
+        { "label.add_members_header", "Konten suchen und zur Gruppe '{0}' hinzufügen." },
+        { "label.type", "Typ" },
+        { "label.name_field", "Name" },
+        { "label.type_users", "Benutzer" },
+        { "label.type_computers", "Computer" },
+        { "label.type_groups", "Gruppen" },
+        { "label.type_contacts", "Kontakte" },
+        { "label.multiple_accounts", "Mehrere Konten gefunden" },
+        { "label.action_complete", "Aktion abgeschlossen" },
+        { "btn.search", "Suchen" },
+        { "btn.add_selected", "Mitglieder hinzufügen" },
+        { "btn.add_more", "Mehr hinzufügen" },
+        { "btn.select_account", "Auswählen" },
+        { "msg.enter_name", "Geben Sie einen vollständigen oder teilweisen Namen ein." },
+        { "msg.searching", "Suche..." },
+        { "msg.no_results", "Mit den angegebenen Parametern wurde nichts gefunden!" },
+        { "msg.min_length", "Die Mindestlänge der Abfrage beträgt: {0}" },
+        { "msg.illegal_chars", "Es werden unerlaubte Zeichen verwendet! Bitte verwenden Sie nur Buchstaben!" },
+        { "msg.no_items", "Keine Mitglieder zum Hinzufügen!" },
+        { "msg.select_account", "Wir haben mehrere Konten gefunden. Bitte wählen Sie eines aus." },
+        { "msg.added_success", "Erfolgreich hinzugefügt:" },
+        { "msg.add_failed", "Fehlgeschlagen:" },
+        { "msg.complete_fail", "Vollständig fehlgeschlagen:" },
+        { "msg.add_failed_try_again", "Fehler beim Hinzufügen von Mitgliedern. Bitte versuchen Sie es erneut." },
+        { "btn.view_members", "Mitglieder anzeigen" },
+
+        // ─── Branding ───
+        { "branding.app_title", "AD Gruppenmanager Web" },
+        { "branding.tagline", "Eine einfache, benutzerfreundliche Webanwendung, die Managern die Verantwortung für die Verwaltung der Gruppenmitgliedschaft in Active Directory ermöglicht" },
+        { "branding.footer", "Weitere Informationen über dieses Produkt und unsere anderen Produkte finden Sie auf unserer <a href=\"https://syverio.com/\" target=\"_blank\">Website</a>.<p class=\"mb-0\">Kundensupport - <a href = \"mailto:support@syverio.com\">support@syverio.com.</a></p>&copy;<script>var CurrentYear = new Date().getFullYear();document.write(CurrentYear);</script> Nordenex Bit, SIA" },
+        { "label.choose_column", "Spalte auswählen" },
+        { "label.select_all", "Alle auswählen" },
+        { "msg.trial_expires", "Testversion läuft ab" },
+        { "branding.info_text", "Dies sind die Gruppen, die Sie verwalten können. Sie können Gruppenmitglieder anzeigen, hinzufügen und entfernen. Wenn eine Gruppe hier nicht aufgeführt ist, wenden Sie sich bitte an Ihren Systemadministrator." },
+        { "label.all_groups", "Alle Gruppen" },
+        { "label.member_count", "Mitglieder anzeigen" },
+        { "btn.ok", "OK" },
+        { "login.msg_access_denied", "Zugriff verweigert. Sie haben nicht die erforderlichen Berechtigungen." },
+        { "btn.edit", "Bearbeiten" },
+
+        // ─── Access Request Management ───
+        { "access.title", "Gruppenanfragen verwalten" },
+        { "access.subtitle", "Überprüfen und beantworten Sie Anfragen für Gruppen, die Sie verwalten." },
+        { "access.admin_title", "Verwaltung der Zugriffsanfragen" },
+        { "access.admin_info", "Diese Seite ermöglicht Administratoren, alle Gruppenanfragen in der Organisation einzusehen, zu verwalten und zu melden." },
+        { "access.pending_requests", "Ausstehende Anfragen" },
+        { "access.previous_requests", "Vorherige Anfragen" },
+        { "access.no_pending", "Keine ausstehenden Anfragen zur Überprüfung." },
+        { "access.no_previous", "Keine vorherigen Anfragen gefunden." },
+        { "access.requester", "Anforderer" },
+        { "access.username", "Benutzername" },
+        { "access.group_name", "Gruppenname" },
+        { "access.manager", "Manager" },
+        { "access.requested_on", "Angefordert am" },
+        { "access.status", "Status" },
+        { "access.response_date", "Antwortdatum" },
+        { "access.actions", "Aktionen" },
+        { "access.message", "Nachricht" },
+        { "access.details", "Details" },
+        { "access.status_pending", "Ausstehend" },
+        { "access.status_approved", "Genehmigt" },
+        { "access.status_denied", "Abgelehnt" },
+        { "access.status_cancelled", "Storniert" },
+        { "access.btn_approve", "Genehmigen" },
+        { "access.btn_deny", "Ablehnen" },
+        { "access.btn_view_message", "Nachricht anzeigen" },
+        { "access.btn_view_details", "Details anzeigen" },
+        { "access.btn_cancel", "Abbrechen" },
+        { "access.btn_close", "Schließen" },
+        { "access.btn_select", "Auswählen" },
+        { "access.btn_cancel_request", "Anfrage stornieren" },
+        { "access.btn_discover", "Neue Gruppen entdecken" },
+        { "access.modal_approve_title", "Zugriffsanfrage genehmigen" },
+        { "access.modal_deny_title", "Zugriffsanfrage ablehnen" },
+        { "access.modal_details_title", "Anfragedetails" },
+        { "access.modal_message_title", "Anfragenachricht" },
+        { "access.approve_confirmation", "Sind Sie sicher, dass Sie diese Anfrage von <strong>{0}</strong> für die Gruppe <strong>{1}</strong> genehmigen möchten?" },
+        { "access.approve_auto_add", "Der Benutzer wird automatisch zur Gruppe hinzugefügt." },
+        { "access.deny_confirmation", "Sind Sie sicher, dass Sie diese Anfrage von <strong>{0}</strong> für die Gruppe <strong>{1}</strong> ablehnen möchten?" },
+        { "access.cancel_confirmation", "Sind Sie sicher, dass Sie Ihre Anfrage stornieren möchten?" },
+        { "access.response_label", "Antwortnachricht (Optional)" },
+        { "access.response_placeholder", "Geben Sie Kommentare oder Anweisungen für den Anforderer ein" },
+        { "access.reason_label", "Grund für die Ablehnung (Optional)" },
+        { "access.deny_reason_placeholder", "Erklären Sie, warum die Anfrage abgelehnt wird" },
+        { "access.success_approved", "Anfrage erfolgreich genehmigt" },
+        { "access.success_denied", "Anfrage erfolgreich abgelehnt" },
+        { "access.success_cancelled", "Anfrage erfolgreich storniert" },
+        { "access.error_generic", "Bei der Bearbeitung Ihrer Anfrage ist ein Fehler aufgetreten" },
+        { "access.unread_requests", "ungelesene Anfragen" },
+
+        // ─── My Access Requests (User View) ───
+        { "access.my_requests_title", "Meine Zugriffsanfragen" },
+        { "access.my_requests_subtitle", "Verfolgen Sie den Status Ihrer Gruppenanfragen." },
+        { "access.no_my_pending", "Sie haben keine ausstehenden Anfragen." },
+        { "access.no_my_previous", "Sie haben keine vorherigen Anfragen." },
+        { "access.your_request", "Ihre Anfragenachricht" },
+        { "access.manager_response", "Antwort des Managers" },
+        { "access.no_response", "Keine Antwort gegeben" },
+        { "access.pending_only_cancel", "Nur ausstehende Anfragen können storniert werden" },
+
+        // ─── Discover Groups ───
+        { "access.discover_title", "AD-Gruppen entdecken" },
+        { "access.discover_subtitle", "Suchen Sie nach Gruppen, die Sie nicht verwalten, und fordern Sie Zugriff an." },
+        { "access.search_min_chars", "Die Suche erfordert mindestens {0} Zeichen." },
+        { "access.search_label", "Gruppenname oder Beschreibung" },
+        { "access.search_placeholder", "Suchbegriff eingeben" },
+        { "access.search_help", "Geben Sie einen Gruppennamen oder eine Teilbeschreibung zur Suche ein" },
+        { "access.filter_type", "Gruppentyp" },
+        { "access.filter_all_types", "Alle Typen" },
+        { "access.filter_security", "Sicherheitsgruppen" },
+        { "access.filter_distribution", "Verteilungsgruppen" },
+        { "access.filter_scope", "Gruppenbereich" },
+        { "access.filter_all_scopes", "Alle Bereiche" },
+        { "access.filter_global", "Global" },
+        { "access.filter_universal", "Universal" },
+        { "access.filter_domain_local", "Domänenlokal" },
+        { "access.searching", "Suche läuft..." },
+        { "access.searching_groups", "Suche nach AD-Gruppen..." },
+        { "access.no_results", "Keine Gruppen gefunden, die Ihren Suchkriterien entsprechen." },
+        { "access.column_name", "Gruppenname" },
+        { "access.column_description", "Beschreibung" },
+        { "access.column_type", "Typ" },
+        { "access.column_scope", "Bereich" },
+        { "access.column_managed_by", "Verwaltet von" },
+        { "access.column_actions", "Aktionen" },
+        { "access.request_access", "Zugriff anfordern" },
+        { "access.request_access_to", "Zugriff anfordern auf" },
+        { "access.request_message_label", "Anfragenachricht" },
+        { "access.request_message_placeholder", "Erklären Sie, warum Sie Zugriff auf diese Gruppe benötigen" },
+        { "access.btn_submit_request", "Anfrage einreichen" },
+        { "access.request_template", "Ich möchte Zugriff auf die Gruppe {groupName} beantragen.\n\nGrund für den Zugriff: [Bitte erklären Sie, warum Sie Zugriff benötigen]" },
+        { "access.email_manager_title", "E-Mail an Manager" },
+        { "access.btn_email", "E-Mail" },
+        { "access.btn_request", "Anfragen" },
+        { "access.no_manager_title", "Diese Gruppe hat keinen Manager" },
+        { "access.no_manager", "Kein Manager" },
+        { "access.min_search_error", "Die Suchanfrage muss mindestens {0} Zeichen lang sein" },
+        { "access.search_error", "Bei der Suche ist ein Fehler aufgetreten" },
+        { "access.provide_reason", "Bitte geben Sie einen Grund für Ihre Anfrage an" },
+        { "access.submitting", "Wird eingereicht..." },
+        { "access.request_success", "Ihre Zugriffsanfrage wurde erfolgreich eingereicht!" },
+        { "access.request_error", "Fehler beim Einreichen der Anfrage:" },
+        { "access.unknown_error", "Unbekannter Fehler" },
+        { "access.email_subject", "Zugriff auf {0} anfordern" },
+        { "access.email_body", "Hallo, ich möchte Zugriff auf die Gruppe {0} beantragen. Vielen Dank." },
+
+        // ─── Email Templates ───
+        { "email.access_request.subject", "Neue Zugriffsanfrage: {0}" },
+        { "email.access_request.title", "Neue Zugriffsanfrage für die Gruppe" },
+        { "email.access_request.intro", "Eine neue Zugriffsanfrage für eine Gruppe, die Sie verwalten, wurde gestellt:" },
+        { "email.access_request.group", "Gruppe" },
+        { "email.access_request.requester", "Antragsteller" },
+        { "email.access_request.date", "Datum" },
+        { "email.access_request.message", "Nachricht" },
+        { "email.access_request.action", "Bitte melden Sie sich im AD-Gruppenmanager an, um die Anfrage zu prüfen und zu beantworten." },
+        { "email.access_response.subject", "Zugriffsanfrage für Gruppe {0}: {1}" },
+        { "email.access_response.title", "Update zur Zugriffsanfrage für die Gruppe" },
+        { "email.access_response.status", "Ihre Zugriffsanfrage für die Gruppe '{0}' wurde" },
+        { "email.access_response.request_date", "Anfragedatum" },
+        { "email.access_response.response_date", "Antwortdatum" },
+        { "email.access_response.manager_comment", "Kommentar des Managers" },
+        { "email.access_response.approved_message", "Sie sollten jetzt Zugriff auf diese Gruppe haben." },
+
+        // ─── Status Translations ───
+        { "status.pending", "Ausstehend" },
+        { "status.approved", "Genehmigt" },
+        { "status.denied", "Abgelehnt" },
+        { "status.cancelled", "Abgebrochen" },
+        { "status.deleted", "Gelöscht" },
+
+        // ─── Remove Members Page ───
+        { "label.remove_members_title", "Mitglieder entfernen?" },
+        { "label.completely_failed", "Vollständig fehlgeschlagen:" },
+        { "btn.close", "Schließen" },
+        { "msg.access_denied_write_members", "Zugriff verweigert, keine Berechtigung für 'writeMembers'!" },
+        { "msg.confirm_remove_single", "Sind Sie sicher, dass Sie dieses Mitglied aus '{0}' entfernen möchten?" },
+        { "email.access_request.link_text", "AD Group Manager öffnen" },
+
+        // ─── TTL Membership (Member Time Limit) ───
+        { "label.temporary_access", "Temporärer Zugriff (zeitlich begrenzte Mitgliedschaft)" },
+        { "label.hours",             "Stunden" },
+        { "label.days",              "Tage" },
+        { "label.minutes",           "Minuten" },
+        { "label.note",              "Hinweis" },
+        { "msg.ttl_auto_remove",    "Das Mitglied wird nach Ablauf des angegebenen Zeitraums automatisch aus der Gruppe entfernt." },
+        { "msg.ttl_requires_pam",   "Erfordert Windows Server 2016+ mit aktivierter PAM-Funktion." },
+        { "msg.ttl_days_max",       "Tage (max. 365)" },
+        { "msg.ttl_hours_max",      "Stunden (max. 8760)" },
+        { "msg.ttl_minutes_max",    "Minuten (max. 525600)" },
+        { "msg.ttl_feature_disabled", "Zeitlich begrenzte Mitgliedschaft ist nicht aktiviert. Bitte kontaktieren Sie Ihren Administrator." },
+
+        // ─── Add Members to Multiple Groups Feature ───
+        { "btn.add_to_selected", "Mitglieder zu ausgewählten Gruppen hinzufügen" },
+        { "label.select_accounts_to_add", "Konten zum Hinzufügen auswählen" },
+        { "msg.found_accounts_tick", "{0} passende Konten gefunden. Markieren Sie die, die Sie hinzufügen möchten." },
+        { "btn.add_selected_count", "Ausgewählte hinzufügen" },
+
+        // ═══════════════════════════════════════════════════════════════════
+        //  Self-Service My Groups, Trial badge
+        // ═══════════════════════════════════════════════════════════════════
+
+        // Nav: self-service dropdown label
+        { "label.nav_my_groups",             "Meine Gruppen" },
+
+        // Layout: self-service (My Groups) section title
+        { "label.nav_self_service",          "Self-Service" },
+
+        // Layout: trial module badge next to My Groups link
+        { "label.nav_trial_badge",           "Test" },
+
+        // Self-service page
+        { "label.nav_module_trial_expires",         "Modul-Testversion laeuft ab am" },
+        { "msg.license_soon_to_expire",             "Die Lizenz laeuft am {0} ab, bitte erwaegen Sie eine Verlaengerung." },
+        { "msg.mygroups_member_count",              "Sie sind Mitglied in {0} Gruppe(n) in Active Directory." },
+        { "msg.mygroups_no_groups",                 "Sie sind derzeit in keiner Gruppe Mitglied, oder Ihre Gruppenmitgliedschaften konnten nicht gelesen werden. Bitte wenden Sie sich an Ihren Administrator, wenn Sie glauben, dass dies nicht korrekt ist." },
+
+        // Self-service page: table column headers
+        { "label.mygroups_col_name",         "Gruppenname" },
+        { "label.mygroups_col_description",  "Beschreibung" },
+        { "label.mygroups_col_type",         "Typ" },
+        { "label.mygroups_col_scope",        "Bereich" },
+        { "label.mygroups_col_managedby",    "Verwaltet von" },
+
+        // Group type values
+        { "label.group_type_security",       "Sicherheit" },
+        { "label.group_type_distribution",   "Verteilung" },
+
+        // Buttons
+        { "btn.back_to_dashboard",           "Zurueck zum Dashboard" },
+    };
+}

@@ -1,0 +1,28 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace ADGroupManagerWeb.Migrations
+{
+    public partial class NewGroupField : Migration
+    {
+
+        /// <summary>
+        /// Adds the managed-by group field to the existing Fields table, seeded as unavailable,
+        /// hidden and read-only.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.InsertData(
+                table: "Fields",
+                columns: new[] { "Name", "FieldType", "DisplayName", "IsAvailable", "IsVisible", "IsEditable", "LdapAttributeName" },
+                values: new object[] { "managedBy", "Group", "Managed by", false, false, false, "managedBy" }
+                );
+        }
+
+        /// <summary>
+        /// Left empty, so rolling back keeps the managedBy row in Fields.
+        /// </summary>
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
+    }
+}
