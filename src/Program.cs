@@ -1,0 +1,74 @@
+using ADGroupManagerWeb.Helpers;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.EntityFrameworkCore;
+using NLog;
+using NLog.Web;
+
+var builder = WebApplication.CreateBuilder(args);
+
+// Adds any setting that an older appsettings.json lacks before the configuration is read.
+AppSettingsMigration.EnsureRequiredSettings(Path.Combine(builder.Environment.ContentRootPath, "appsettings.json"));
+builder.Configuration.AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
+
+// NLog: information to the console; with DebugMode, debug logging to daily files under DebugPath.
+bool debugMode = string.Equals(builder.Configuration["DebugMode"], "true", StringComparison.OrdinalIgnoreCase);
+string debugPath = Path.Combine(builder.Environment.ContentRootPath, builder.Configuration["DebugPath"] ?? "logs");
+LogManager.Setup().LoadConfiguration(config =>
+{
+    if (!debugMode)
+    {
+        config.ForLogger("Microsoft.EntityFrameworkCore.*").FilterMaxLevel(NLog.LogLevel.Info).WriteToNil();
+    }
+    config.ForLogger().FilterMinLevel(debugMode ? NLog.LogLevel.Debug : NLog.LogLevel.Info).WriteToConsole();
+    if (debugMode)
+    {
+        config.ForLogger().FilterMinLevel(NLog.LogLevel.Debug)
+            .WriteToFile(Path.Combine(debugPath, "adgm-${shortdate}.log"));
+    }
+});
+builder.Logging.ClearProviders();
+builder.Host.UseNLog();
+
+builder.Services.AddDbContext<SQLiteDBContext>(options =>
+    options.UseSqlite("Data Source=" + Path.Combine(builder.Environment.ContentRootPath, "ADGroupManagerWeb.db")));
+builder.Services.AddScoped<SettingsHelper>();
+builder.Services.AddSingleton<UITextService>();
+builder.Services.AddScoped<LicenseHelper>();
+builder.Services.AddScoped<EmailHelper>();
+
+// Licence keys and session credentials are protected with these keys, so they must outlive a restart.
+builder.Services.AddDataProtection()
+    .SetApplicationName("ADGroupManagerWeb")
+    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(builder.Environment.ContentRootPath, "keys")));
+
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(options =>
+    {
+        options.LoginPath = "/User/Login";
+        options.AccessDeniedPath = "/User/AccessDenied";
+        options.ExpireTimeSpan = TimeSpan.FromMinutes(builder.Configuration.GetValue("AppSettings:InactiveSessionTimeoutInMinutes", 60));
+        options.SlidingExpiration = true;
+    });
+builder.Services.AddAuthorization();
+
+builder.Services.AddControllersWithViews();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    scope.ServiceProvider.GetRequiredService<SQLiteDBContext>().Database.Migrate();
+}
+
+app.UseStaticFiles();
+app.UseRouting();
+app.UseAuthentication();
+app.UseAuthorization();
+
+app.MapControllerRoute("areas", "{area:exists}/{controller=Dashboard}/{action=Index}/{id?}");
+app.MapControllerRoute("default", "{controller=User}/{action=Login}/{id?}");
+
+app.Run();
+
+public partial class Program { }

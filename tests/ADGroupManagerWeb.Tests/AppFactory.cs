@@ -1,0 +1,93 @@
+using System.Net;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using ADGroupManagerWeb.Helpers;
+using ADGroupManagerWeb.Models;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+
+namespace ADGroupManagerWeb.Tests;
+
+/// <summary>
+/// The app on the test host, with its own SQLite file. Test-only way behind the licence check:
+/// when Licence is set, each controller's LicenseInfo is replaced by it right after the
+/// controller is created; the request then runs through the real code.
+/// </summary>
+public class AppFactory : WebApplicationFactory<Program>
+{
+    private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"adgm-test-{Guid.NewGuid():N}.db");
+
+    public LicenseInfo Licence { get; set; }
+
+    public static LicenseInfo ActiveLicence(params string[] modules) => new()
+    {
+        NoLicenseData = false,
+        IsLicenseValid = true,
+        IsLicenseActive = true,
+        LicenseEndDate = DateTime.Today.AddYears(1),
+        EnabledModules = new List<string> { "GM" }.Concat(modules).ToList(),
+    };
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.ConfigureTestServices(services =>
+        {
+            services.RemoveAll<DbContextOptions<SQLiteDBContext>>();
+            services.AddDbContext<SQLiteDBContext>(o => o.UseSqlite("Data Source=" + _dbPath));
+            var inner = services.Single(d => d.ServiceType == typeof(IControllerActivator));
+            services.Remove(inner);
+            services.AddSingleton<IControllerActivator>(sp =>
+                new LicensingActivator((IControllerActivator)ActivatorUtilities.GetServiceOrCreateInstance(sp, inner.ImplementationType), this));
+        });
+    }
+
+    public HttpClient Client(bool followRedirects = false) =>
+        CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = followRedirects });
+
+    public T Db<T>(Func<SQLiteDBContext, T> query)
+    {
+        using var scope = Services.CreateScope();
+        return query(scope.ServiceProvider.GetRequiredService<SQLiteDBContext>());
+    }
+
+    /// <summary>
+    /// GETs the form page, then posts the fields with the page's antiforgery token.
+    /// </summary>
+    public static async Task<HttpResponseMessage> PostForm(HttpClient client, string formUrl, string postUrl, Dictionary<string, string> fields)
+    {
+        var page = await client.GetStringAsync(formUrl);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        fields["__RequestVerificationToken"] = token;
+        return await client.PostAsync(postUrl, new FormUrlEncodedContent(fields));
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        File.Delete(_dbPath);
+    }
+
+    private sealed class LicensingActivator(IControllerActivator inner, AppFactory factory) : IControllerActivator
+    {
+        public object Create(ControllerContext context)
+        {
+            var controller = inner.Create(context);
+            if (factory.Licence != null)
+            {
+                controller.GetType()
+                    .GetProperty("LicenseInfo", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                    ?.SetValue(controller, factory.Licence);
+            }
+            return controller;
+        }
+
+        public void Release(ControllerContext context, object controller) => inner.Release(context, controller);
+    }
+}
