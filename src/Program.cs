@@ -1,5 +1,7 @@
 using ADGroupManagerWeb.Helpers;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authentication.Negotiate;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using NLog;
@@ -7,9 +9,8 @@ using NLog.Web;
 
 var builder = WebApplication.CreateBuilder(args);
 
-// Adds any setting that an older appsettings.json lacks before the configuration is read.
+// Adds any setting that an older appsettings.json lacks.
 AppSettingsMigration.EnsureRequiredSettings(Path.Combine(builder.Environment.ContentRootPath, "appsettings.json"));
-builder.Configuration.AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
 
 // NLog: information to the console; with DebugMode, debug logging to daily files under DebugPath.
 bool debugMode = string.Equals(builder.Configuration["DebugMode"], "true", StringComparison.OrdinalIgnoreCase);
@@ -42,7 +43,10 @@ builder.Services.AddDataProtection()
     .SetApplicationName("ADGroupManagerWeb")
     .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(builder.Environment.ContentRootPath, "keys")));
 
-builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+// Forms sign-in against the directory keeps the user in a cookie. "Authentication": "Windows" signs
+// users in with Negotiate instead, and the ClaimsTransformer gives them their role.
+bool windowsAuthentication = string.Equals(builder.Configuration["Authentication"], "Windows", StringComparison.OrdinalIgnoreCase);
+var authentication = builder.Services.AddAuthentication(windowsAuthentication ? NegotiateDefaults.AuthenticationScheme : CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>
     {
         options.LoginPath = "/User/Login";
@@ -50,6 +54,11 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
         options.ExpireTimeSpan = TimeSpan.FromMinutes(builder.Configuration.GetValue("AppSettings:InactiveSessionTimeoutInMinutes", 60));
         options.SlidingExpiration = true;
     });
+if (windowsAuthentication)
+{
+    authentication.AddNegotiate();
+    builder.Services.AddTransient<IClaimsTransformation, ClaimsTransformer>();
+}
 builder.Services.AddAuthorization();
 
 builder.Services.AddControllersWithViews();

@@ -100,7 +100,7 @@ namespace ADGroupManagerWeb.Controllers
             if (loginData == null)
             {
                 _logger.LogError("Failed to get current user login data");
-                return RedirectToAction("Login", "User", new { notifyMessage = "Session expired! Please log in again." });
+                return RedirectToAction("Login", "User", new { addMessage = "Session expired! Please log in again." });
             }
 
             // Null is the only value that lets the calling action continue.

@@ -66,7 +66,7 @@ namespace ADGroupManagerWeb.Controllers
             if (loginData == null)
             {
                 _logger.LogError("Failed to get current user login data");
-                return RedirectToAction("Login", "User", new { message = "Session expired! Please log in again." });
+                return RedirectToAction("Login", "User", new { addMessage = "Session expired! Please log in again." });
             }
 
             return null;
@@ -111,7 +111,7 @@ namespace ADGroupManagerWeb.Controllers
 
             var loginData = LoginDataManager.GetCurrentLoginData(User, _dataProtectionProvider, _logger);
             if (loginData == null)
-                return RedirectToAction("Login", "User", new { message = "Session expired" });
+                return RedirectToAction("Login", "User", new { addMessage = "Session expired" });
 
             // 1. Requests where I am the direct manager (User)
             var directRequests = await _dbContext.GroupAccessRequests
@@ -205,7 +205,7 @@ namespace ADGroupManagerWeb.Controllers
 
             var loginData = LoginDataManager.GetCurrentLoginData(User, _dataProtectionProvider, _logger);
             if (loginData == null)
-                return RedirectToAction("Login", "User", new { message = "Session expired" });
+                return RedirectToAction("Login", "User", new { addMessage = "Session expired" });
 
             // Only requests whose RequesterUsername equals the account name are returned; the
             // comparison is done by the database query.

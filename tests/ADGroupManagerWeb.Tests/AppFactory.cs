@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace ADGroupManagerWeb.Tests;
@@ -25,6 +26,11 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public LicenseInfo Licence { get; set; }
 
+    /// <summary>
+    /// Settings laid over appsettings.json, for instance AllowedOUs:0.
+    /// </summary>
+    public Dictionary<string, string> Settings { get; } = new();
+
     public static LicenseInfo ActiveLicence(params string[] modules) => new()
     {
         NoLicenseData = false,
@@ -36,6 +42,7 @@ public class AppFactory : WebApplicationFactory<Program>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
+        builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(Settings));
         builder.ConfigureTestServices(services =>
         {
             services.RemoveAll<DbContextOptions<SQLiteDBContext>>();
@@ -66,6 +73,15 @@ public class AppFactory : WebApplicationFactory<Program>
         fields["__RequestVerificationToken"] = token;
         return await client.PostAsync(postUrl, new FormUrlEncodedContent(fields));
     }
+
+    /// <summary>
+    /// Signs in through the login form and returns the response of the post.
+    /// </summary>
+    public static Task<HttpResponseMessage> SignIn(HttpClient client, string user, string password = SeedPassword) =>
+        PostForm(client, "/User/Login", "/User/Authenticate",
+            new() { ["DomainName"] = "localhost", ["UserName"] = user, ["Password"] = password });
+
+    public const string SeedPassword = "Passw0rd!2024";
 
     protected override void Dispose(bool disposing)
     {

@@ -13,6 +13,7 @@ public class LicenseTests : IClassFixture<AppFactory>
     public async Task Register_RejectsEmptyAndMadeUpKeys_AndStoresNothing()
     {
         var client = _app.Client();
+        Assert.Equal("/License/Register", (await client.GetAsync("/")).Headers.Location?.OriginalString);
 
         var page = await client.GetStringAsync("/License/Register");
         Assert.Contains("AD Group Manager Web", page);

@@ -65,7 +65,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             if (loginData == null)
             {
                 _logger.LogError("Failed to get current user login data");
-                return RedirectToAction("Login", "User", new { area = "", message = "Session expired! Please log in again." });
+                return RedirectToAction("Login", "User", new { area = "", addMessage = "Session expired! Please log in again." });
             }
 
             return null; // Continue to action method

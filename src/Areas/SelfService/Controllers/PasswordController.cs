@@ -72,7 +72,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             if (loginData == null)
             {
                 _logger.LogError("Failed to get current user login data");
-                return RedirectToAction("Login", "User", new { returnUrl = "", message = "Session expired! Please log in again." });
+                return RedirectToAction("Login", "User", new { returnUrl = "", addMessage = "Session expired! Please log in again." });
             }
 
             // A null result means every check passed. Callers return any non-null result straight

@@ -69,7 +69,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             if (currentLoginData == null)
             {
                 _logger.LogError("Failed to get current user login data");
-                return RedirectToAction("Login", "User", new { area = "", logoutMessage = "Session expired! Please log in again." });
+                return RedirectToAction("Login", "User", new { area = "", addMessage = "Session expired! Please log in again." });
             }
 
             return null;

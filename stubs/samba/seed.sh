@@ -1,0 +1,77 @@
+#!/usr/bin/env bash
+# Seed data of the Samba stand-in: users, managers (directly and through a group), nested groups, a
+# disabled user, a contact, a computer, an OU that the settings can exclude, personal mail and
+# phone attributes, and a WriteProperty-on-member rule for each group's manager.
+set -euo pipefail
+conf=$1; adminpass=$2
+base="DC=example,DC=test"
+st() { samba-tool "$@" -s "$conf" >/dev/null; }
+pw='Passw0rd!2024'
+
+st ou create "OU=Staff,$base"
+st ou create "OU=Groups,$base"
+st ou create "OU=Excluded,$base"
+
+user() { # sam given surname department [ou]
+    st user create "$1" "$pw" --given-name="$2" --surname="$3" --department="$4" \
+        --mail-address="$1@example.test" --userou="${5:-OU=Staff}"
+}
+user mmanager Mary Manager Sales
+user gmanager Greg Groupmanager Marketing
+user auser Alice User Sales
+user buser Bob User Marketing
+user duser Dave Disabled Sales
+user adgmadmin Adam Admin IT
+user aadmin Ann Admin IT
+user xuser Xavier Outside Finance OU=Excluded
+st user disable duser
+
+for g in Sales Marketing "Marketing Managers" "ADGM Admins" "All Staff"; do
+    st group add "$g" --groupou=OU=Groups --description="$g group"
+done
+st group add "Sales Distribution" --groupou=OU=Groups --group-type=Distribution --description="Sales mailing list"
+st group addmembers Sales auser,mmanager
+st group addmembers Marketing buser
+st group addmembers "Marketing Managers" gmanager
+st group addmembers "ADGM Admins" aadmin
+st group addmembers "All Staff" "Sales,Marketing"
+
+st contact create "Carl Contact" --given-name=Carl --surname=Contact --ou=OU=Staff --mail-address=carl@partner.example
+st computer create WS01 --computerou=OU=Staff
+
+ldapmodify -H ldaps://127.0.0.1 -x -D "Administrator@example.test" -w "$adminpass" >/dev/null <<LDIF
+dn: CN=Sales,OU=Groups,$base
+changetype: modify
+replace: managedBy
+managedBy: CN=Mary Manager,OU=Staff,$base
+-
+replace: mail
+mail: sales@example.test
+
+dn: CN=Marketing,OU=Groups,$base
+changetype: modify
+replace: managedBy
+managedBy: CN=Marketing Managers,OU=Groups,$base
+
+dn: CN=Sales Distribution,OU=Groups,$base
+changetype: modify
+replace: managedBy
+managedBy: CN=Mary Manager,OU=Staff,$base
+
+dn: CN=Alice User,OU=Staff,$base
+changetype: modify
+replace: otherMailbox
+otherMailbox: alice.personal@example.net
+-
+replace: mobile
+mobile: +15550001111
+LDIF
+
+# A WriteProperty-on-member rule for each group's manager: the user for Sales and Sales
+# Distribution, the managing group for Marketing.
+member=bf9679c0-0de6-11d0-a285-00aa003049e2
+objsid() { samba-tool "$1" show "$2" -s "$conf" --attributes=objectSid | sed -n 's/^objectSid: //p'; }
+grant() { st dsacl set --objectdn="$1,OU=Groups,$base" --sddl="(OA;;WP;$member;;$2)"; }
+grant "CN=Sales" "$(objsid user mmanager)"
+grant "CN=Sales Distribution" "$(objsid user mmanager)"
+grant "CN=Marketing" "$(objsid group "Marketing Managers")"
