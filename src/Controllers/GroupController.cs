@@ -342,7 +342,7 @@ namespace ADGroupManagerWeb.Controllers
                 // A licence covering only the self-service portal goes to its dashboard instead of
                 // registration.
                 if (LicenseInfo.HasSelfServicePortal)
-                    return RedirectToAction("Index", "Dashboard", new { source = "SelfService" });
+                    return RedirectToAction("Index", "Dashboard", new { area = "SelfService" });
                 else
                     return RedirectToAction("Register", "License");
             }

@@ -17,8 +17,7 @@ public static class SIDHelper
             var principal = Principal.FindByIdentity(context, IdentityType.Sid, sid.Value);
             if (principal != null)
             {
-                var domain = string.Join(".", principal.DistinguishedName.Split(',')
-                    .Where(p => p.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)).Select(p => p[3..]));
+                var domain = ADHelper.GetDomainNameFromDN(principal.DistinguishedName);
                 var type = principal.StructuralObjectClass?.ToLowerInvariant() switch
                 {
                     "user" => ForeignSIDInfo.SidType.User,

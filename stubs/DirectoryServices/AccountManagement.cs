@@ -468,7 +468,15 @@ public class UserPrincipal : Principal
     /// <summary>
     /// False when userAccountControl has ACCOUNTDISABLE (2); null for an object not saved yet.
     /// </summary>
-    public bool? Enabled => Get("userAccountControl").FirstOrDefault() is int flags ? (flags & 2) == 0 : null;
+    public bool? Enabled
+    {
+        get => Get("userAccountControl").FirstOrDefault() is int flags ? (flags & 2) == 0 : null;
+        set
+        {
+            int flags = Get("userAccountControl").FirstOrDefault() is int current ? current : 512;
+            Set("userAccountControl", value == false ? flags | 2 : flags & ~2);
+        }
+    }
 
     public string GivenName
     {

@@ -101,6 +101,9 @@ internal static class Ldap
     internal static List<SearchResultEntry> Search(LdapConnection connection, string baseDn, string filter,
         Protocols.SearchScope scope, string[] attributes, bool paged = true, int sizeLimit = 0)
     {
+        // Attribute options are case-insensitive, but Samba knows only ";range=" in lower case.
+        attributes = attributes?.Select(a => System.Text.RegularExpressions.Regex.Replace(a, ";range=", ";range=",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase)).ToArray();
         var request = new SearchRequest(baseDn, filter, scope, attributes is { Length: > 0 } ? attributes : null);
         if (attributes?.Any(a => a.Equals("nTSecurityDescriptor", StringComparison.OrdinalIgnoreCase)) == true)
         {

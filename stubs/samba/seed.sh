@@ -67,11 +67,14 @@ replace: mobile
 mobile: +15550001111
 LDIF
 
-# A WriteProperty-on-member rule for each group's manager: the user for Sales and Sales
-# Distribution, the managing group for Marketing.
+# Rights of the managers: a WriteProperty-on-member rule on Sales Distribution (the user) and on
+# Marketing (the managing group); WriteProperty on all properties of Sales and of Alice User
+# (mmanager), so that group and member fields can be edited.
 member=bf9679c0-0de6-11d0-a285-00aa003049e2
 objsid() { samba-tool "$1" show "$2" -s "$conf" --attributes=objectSid | sed -n 's/^objectSid: //p'; }
-grant() { st dsacl set --objectdn="$1,OU=Groups,$base" --sddl="(OA;;WP;$member;;$2)"; }
-grant "CN=Sales" "$(objsid user mmanager)"
-grant "CN=Sales Distribution" "$(objsid user mmanager)"
-grant "CN=Marketing" "$(objsid group "Marketing Managers")"
+grant() { st dsacl set --objectdn="$1,$base" --sddl="$2"; }
+mary=$(objsid user mmanager)
+grant "CN=Sales Distribution,OU=Groups" "(OA;;WP;$member;;$mary)"
+grant "CN=Marketing,OU=Groups" "(OA;;WP;$member;;$(objsid group "Marketing Managers"))"
+grant "CN=Sales,OU=Groups" "(A;;WP;;;$mary)"
+grant "CN=Alice User,OU=Staff" "(A;;WP;;;$mary)"

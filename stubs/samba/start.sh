@@ -21,7 +21,7 @@ if [ ! -f "$dir/etc/smb.conf" ]; then
     rm -rf "$dir"; mkdir -p "$dir"
     samba-tool domain provision --realm=EXAMPLE.TEST --domain=EXAMPLE --server-role=dc \
         --dns-backend=NONE --adminpass="$adminpass" --targetdir="$dir" --host-name=dc1 \
-        --option="interfaces=lo" --option="bind interfaces only=yes" >"$dir/provision.log"
+        --option="interfaces=lo" --option="bind interfaces only=yes" >"$dir/provision.log" 2>&1
 fi
 
 ldaps_up() { ldapsearch -LLL -H ldaps://127.0.0.1 -x -b "" -s base defaultNamingContext >/dev/null 2>&1; }
@@ -36,7 +36,7 @@ if [ ! -f "$dir/seeded" ]; then
     touch "$dir/seeded"
 fi
 
-mkdir -p "$dir/mail"
+mkdir -p "$dir/mail/new" "$dir/mail/cur" "$dir/mail/tmp"
 if ! (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null; then
     setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$dir/mail" \
         >"$dir/smtp.log" 2>&1 < /dev/null &

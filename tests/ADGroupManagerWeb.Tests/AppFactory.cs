@@ -57,6 +57,15 @@ public class AppFactory : WebApplicationFactory<Program>
     public HttpClient Client(bool followRedirects = false) =>
         CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = followRedirects });
 
+    /// <summary>
+    /// Changes stored settings through the app's own SettingsHelper.
+    /// </summary>
+    public void Configure(Action<SettingsHelper> change)
+    {
+        using var scope = Services.CreateScope();
+        change(scope.ServiceProvider.GetRequiredService<SettingsHelper>());
+    }
+
     public T Db<T>(Func<SQLiteDBContext, T> query)
     {
         using var scope = Services.CreateScope();
@@ -82,6 +91,23 @@ public class AppFactory : WebApplicationFactory<Program>
             new() { ["DomainName"] = "localhost", ["UserName"] = user, ["Password"] = password });
 
     public const string SeedPassword = "Passw0rd!2024";
+    public const string Base = "DC=example,DC=test";
+
+    /// <summary>
+    /// The values of an attribute as the directory now holds them, read with the stand-in's own identity.
+    /// </summary>
+    public static List<string> Directory(string dn, string attribute)
+    {
+        using var entry = new System.DirectoryServices.DirectoryEntry("LDAP://" + dn);
+        return entry.Properties[attribute].Cast<object>().Select(v => v.ToString()).ToList();
+    }
+
+    /// <summary>
+    /// Subjects of the mails that the SMTP sink has kept.
+    /// </summary>
+    public static List<string> MailSubjects() =>
+        System.IO.Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("ADGM_MAIL_DIR"), "new"))
+            .SelectMany(File.ReadLines).Where(l => l.StartsWith("Subject: ")).ToList();
 
     protected override void Dispose(bool disposing)
     {

@@ -91,6 +91,10 @@ namespace ADGroupManagerWeb.Controllers.Api
             {
                 _logger.LogWarning($"GetManagerData returned {managerErr}");
             }
+            else
+            {
+                manager.ManagedGroupsList = ManagerController.GetManagedGroups(loginData, manager, _logger);
+            }
 
             var ldapFilter = new System.Text.StringBuilder("(&(objectClass=group)");
 

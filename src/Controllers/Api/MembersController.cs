@@ -338,7 +338,7 @@ namespace ADGroupManagerWeb.Controllers.Api
         /// Empty and null both count as "&lt;empty&gt;", so changing null to an empty string is not
         /// logged. Only real differences are added, for example "Title: 'Dev' -&gt; 'Lead'".
         /// </summary>
-        private static void ChangeLogEntry(List<string> list, string fieldName, string oldValue, string newValue)
+        internal static void ChangeLogEntry(List<string> list, string fieldName, string oldValue, string newValue)
         {
             var ol = string.IsNullOrEmpty(oldValue) ? "<empty>" : oldValue;
             var nv = string.IsNullOrEmpty(newValue) ? "<empty>" : newValue;

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Caching.Memory;
+using ADGroupManagerWeb.Controllers.Api;
 using ADGroupManagerWeb.Helpers;
 using ADGroupManagerWeb.Models;
 using System;
@@ -140,8 +141,8 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                                     int groupTypeValue = (int)groupEntry.Properties["groupType"].Value;
                                     // The top bit marks a security group; without it the group is
                                     // a distribution list.
-                                    groupInfo.GroupType = (groupTypeValue & 0x80000000) != 0 ? "Security" : "Distribution";
-                                    groupInfo.GroupScope = GetGroupScope(groupTypeValue);
+                                    groupInfo.GroupType = ManagerController.GetGroupType(groupTypeValue);
+                                    groupInfo.GroupScope = ManagerController.GetGroupScope(groupTypeValue);
                                 }
 
                                 // Get email
