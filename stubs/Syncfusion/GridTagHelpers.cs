@@ -16,6 +16,11 @@ public class GridTagHelper : TagHelper
 {
     internal const string OptionsKey = "ejs-grid-options";
 
+    /// <summary>
+    /// Bound, so that a list given in Razor reaches the options as a list, not as its text.
+    /// </summary>
+    public object Toolbar { get; set; }
+
     private static readonly HashSet<string> Events = new(StringComparer.OrdinalIgnoreCase)
     {
         "actionBegin", "actionComplete", "actionFailure", "beforeDataBound", "created", "dataBound", "load",
@@ -45,7 +50,9 @@ public class GridTagHelper : TagHelper
         }
 
         var js = new System.Text.StringBuilder();
-        js.Append("<script>(function () { var create = function () { var o = ").Append(Json(options)).Append(';');
+        js.Append("<script>(function () { var create = function () {")
+          .Append(" ej.grids.Grid.Inject(ej.grids.Page, ej.grids.Sort, ej.grids.Filter, ej.grids.Toolbar, ej.grids.ExcelExport, ej.grids.PdfExport, ej.grids.ColumnChooser, ej.grids.Resize);")
+          .Append(" var o = ").Append(Json(options)).Append(';');
         if (grid.DataManager != null)
         {
             var adaptor = grid.DataManager.TryGetValue("adaptor", out var a) ? (string)a : "UrlAdaptor";
@@ -60,8 +67,8 @@ public class GridTagHelper : TagHelper
         {
             js.Append(" o.").Append(name).Append(" = function (args) { return window[").Append(Json(handler)).Append("](args); };");
         }
-        js.Append(" new ej.grids.Grid(o, document.getElementById(").Append(Json(id)).Append(")); };")
-          .Append(" if (document.readyState === 'loading') { document.addEventListener('DOMContentLoaded', create); } else { create(); } })();</script>");
+        js.Append(" new ej.grids.Grid(o).appendTo(document.getElementById(").Append(Json(id)).Append(")); };")
+          .Append(" if (document.readyState === 'complete') { create(); } else { window.addEventListener('load', create); } })();</script>");
 
         output.TagName = "div";
         output.TagMode = TagMode.StartTagAndEndTag;
@@ -78,17 +85,24 @@ public class GridTagHelper : TagHelper
         {
             if (!skip.Contains(attribute.Name, StringComparer.OrdinalIgnoreCase))
             {
-                options[attribute.Name] = Typed(attribute.Value);
+                options[attribute.Name] = Typed(attribute.Name, attribute.Value);
             }
         }
         return options;
     }
 
-    private static object Typed(object value)
+    /// <summary>
+    /// Razor writes a true boolean attribute as its own name.
+    /// </summary>
+    private static object Typed(string name, object value)
     {
         if (value is string or IHtmlContent)
         {
             var text = Text(value);
+            if (string.Equals(text, name, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
             if (bool.TryParse(text, out var b))
             {
                 return b;
