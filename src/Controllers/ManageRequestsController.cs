@@ -1,4 +1,3 @@
-using ADGroupManagerWeb.Cryptography;
 using ADGroupManagerWeb.Helpers;
 using ADGroupManagerWeb.Models;
 using Microsoft.AspNetCore.Authorization;
