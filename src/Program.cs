@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using NLog;
 using NLog.Web;
+using Quartz;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -37,6 +38,9 @@ builder.Services.AddScoped<SettingsHelper>();
 builder.Services.AddSingleton<UITextService>();
 builder.Services.AddScoped<LicenseHelper>();
 builder.Services.AddScoped<EmailHelper>();
+builder.Services.AddQuartz();
+builder.Services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
+builder.Services.AddSingleton<QuartzSchedulerService>();
 
 // Licence keys and session credentials are protected with these keys, so they must outlive a restart.
 builder.Services.AddDataProtection()
@@ -68,6 +72,8 @@ var app = builder.Build();
 using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<SQLiteDBContext>().Database.Migrate();
+    await app.Services.GetRequiredService<QuartzSchedulerService>()
+        .ConfigureQuartzJobs(scope.ServiceProvider.GetRequiredService<SettingsHelper>().NotificationSettings, true);
 }
 
 app.UseStaticFiles();

@@ -1,4 +1,3 @@
-using ADGroupManagerWeb.Filters;
 using ADGroupManagerWeb.Helpers;
 using ADGroupManagerWeb.Models;
 using ADGroupManagerWeb.ViewModels;
@@ -757,12 +756,14 @@ logListItemsAll = _dBContext.AuditDataLogs
 		/// Body-bound variants for the grid's DataManager post. Every Group or Member field is
 		/// returned with its count, and the request's paging and sorting are not applied.
 		/// </summary>
+		[HttpPost]
 		public IActionResult GetGroupFields([FromBody] DataManagerRequest dm) {
 			var result = _dBContext.Fields.Where(x => x.FieldType == "Group").ToList();
 			var totalCount = result.Count;
 			return Json(new { result = result, count = totalCount });
 		}
 
+		[HttpPost]
 		public IActionResult GetMemberFields([FromBody] DataManagerRequest dm) {
 			var result = _dBContext.Fields.Where(x => x.FieldType == "Member").ToList();
 			var totalCount = result.Count;
@@ -1124,12 +1125,12 @@ logListItemsAll = _dBContext.AuditDataLogs
 					var filter = Request.Query["$filter"].ToString();
 					_logger.LogDebug($"Received filter: {filter}");
 
-					if (filter.Contains("Status"))
+					if (filter.Contains("Status", StringComparison.OrdinalIgnoreCase))
 					{
 						// Only the grid's tolower(Status) eq 'x' form is recognised. Other status
 						// filter syntaxes are ignored and every non-deleted request stays in the
 						// result.
-						var statusMatch = Regex.Match(filter, @"tolower\(Status\)\s+eq\s+'([^']+)'");
+						var statusMatch = Regex.Match(filter, @"tolower\(Status\)\s+eq\s+'([^']+)'", RegexOptions.IgnoreCase);
 						if (statusMatch.Success)
 						{
 							var status = statusMatch.Groups[1].Value;

@@ -37,9 +37,8 @@ public class GridTagHelper : TagHelper
 
         string id = context.AllAttributes.TryGetAttribute("id", out var idAttribute) ? Text(idAttribute.Value) : context.UniqueId;
         var options = Options(context.AllAttributes, "id");
-        var events = options.Keys.Where(Events.Contains).ToList();
-        var handlers = events.ToDictionary(e => e, e => (string)options[e]);
-        events.ForEach(e => options.Remove(e));
+        var handlers = context.AllAttributes.Where(a => Events.Contains(a.Name)).ToDictionary(a => a.Name, a => Text(a.Value));
+        handlers.Keys.ToList().ForEach(e => options.Remove(e));
         foreach (var (name, value) in grid.Children)
         {
             options[name] = value;
@@ -57,10 +56,15 @@ public class GridTagHelper : TagHelper
         {
             var adaptor = grid.DataManager.TryGetValue("adaptor", out var a) ? (string)a : "UrlAdaptor";
             grid.DataManager.Remove("adaptor");
-            // The app answers in camelCase ({ items, count }); the client's WebApiAdaptor reads Items and Count.
-            js.Append(adaptor == "WebApiAdaptor"
-                ? " var Adaptor = class extends ej.data.WebApiAdaptor { processResponse(d) { if (d && d.items !== undefined && d.Items === undefined) { d = { Items: d.items, Count: d.count }; } return super.processResponse(d, ...Array.prototype.slice.call(arguments, 1)); } };"
-                : " var Adaptor = ej.data." + adaptor + ";");
+            // The app answers with { items, count } or { result, count }, in camelCase; each adaptor
+            // of the client reads its own shape (WebApiAdaptor: Items/Count, ODataV4Adaptor:
+            // value/@odata.count, UrlAdaptor: result/count), so the answer is put in that shape.
+            js.Append(" var kind = ").Append(Json(adaptor)).Append(";")
+              .Append(" var Adaptor = class extends ej.data[kind] { processResponse(d) {")
+              .Append(" if (d && d.Items === undefined && d.value === undefined && (d.items !== undefined || d.result !== undefined)) {")
+              .Append(" var rows = d.items !== undefined ? d.items : d.result;")
+              .Append(" d = kind === 'ODataV4Adaptor' ? { value: rows, '@odata.count': d.count } : kind === 'UrlAdaptor' ? { result: rows, count: d.count } : { Items: rows, Count: d.count }; }")
+              .Append(" return super.processResponse(d, ...Array.prototype.slice.call(arguments, 1)); } };");
             js.Append(" var dm = ").Append(Json(grid.DataManager)).Append("; dm.adaptor = new Adaptor(); o.dataSource = new ej.data.DataManager(dm);");
         }
         foreach (var (name, handler) in handlers)

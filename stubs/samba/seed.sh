@@ -34,6 +34,7 @@ st group addmembers Sales auser,mmanager
 st group addmembers Marketing buser
 st group addmembers "Marketing Managers" gmanager
 st group addmembers "ADGM Admins" aadmin
+st group addmembers "Domain Admins" adgmadmin
 st group addmembers "All Staff" "Sales,Marketing"
 
 st contact create "Carl Contact" --given-name=Carl --surname=Contact --ou=OU=Staff --mail-address=carl@partner.example

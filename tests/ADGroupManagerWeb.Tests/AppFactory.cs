@@ -90,6 +90,17 @@ public class AppFactory : WebApplicationFactory<Program>
         PostForm(client, "/User/Login", "/User/Authenticate",
             new() { ["DomainName"] = "localhost", ["UserName"] = user, ["Password"] = password });
 
+    /// <summary>
+    /// POSTs JSON with the antiforgery token of the given page in the RequestVerificationToken header.
+    /// </summary>
+    public static async Task<HttpResponseMessage> PostJson(HttpClient client, string tokenPage, string url, object body)
+    {
+        var page = await client.GetStringAsync(tokenPage);
+        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = System.Net.Http.Json.JsonContent.Create(body) };
+        request.Headers.Add("RequestVerificationToken", Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
+        return await client.SendAsync(request);
+    }
+
     public const string SeedPassword = "Passw0rd!2024";
     public const string Base = "DC=example,DC=test";
 
