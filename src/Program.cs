@@ -41,6 +41,8 @@ builder.Services.AddScoped<EmailHelper>();
 builder.Services.AddQuartz();
 builder.Services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
 builder.Services.AddSingleton<QuartzSchedulerService>();
+builder.Services.AddSingleton<ResetVerificationService>();
+builder.Services.AddScoped<ResetRateLimitService>();
 
 // Licence keys and session credentials are protected with these keys, so they must outlive a restart.
 builder.Services.AddDataProtection()

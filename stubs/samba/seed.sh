@@ -24,7 +24,10 @@ user duser Dave Disabled Sales
 user adgmadmin Adam Admin IT
 user aadmin Ann Admin IT
 user xuser Xavier Outside Finance OU=Excluded
+user puser Paula Password Sales
 st user disable duser
+# Password changes can be repeated within a day and back to an earlier password.
+samba-tool domain passwordsettings set --min-pwd-age=0 --history-length=0 -s "$conf" >/dev/null
 
 for g in Sales Marketing "Marketing Managers" "ADGM Admins" "All Staff"; do
     st group add "$g" --groupou=OU=Groups --description="$g group"
@@ -66,6 +69,11 @@ otherMailbox: alice.personal@example.net
 -
 replace: mobile
 mobile: +15550001111
+
+dn: CN=Paula Password,OU=Staff,$base
+changetype: modify
+replace: otherMailbox
+otherMailbox: paula.personal@example.net
 LDIF
 
 # Rights of the managers: a WriteProperty-on-member rule on Sales Distribution (the user) and on

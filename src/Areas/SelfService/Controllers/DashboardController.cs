@@ -48,15 +48,15 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
         {
             if (LicenseInfo.NoLicenseData)
             {
-                return RedirectToAction("Register", "License", new { message = "" });
+                return RedirectToAction("Register", "License", new { area = "", message = "" });
             }
             else if (LicenseInfo.TrialExpired)
             {
-                return RedirectToAction("Register", "License", new { message = "" });
+                return RedirectToAction("Register", "License", new { area = "", message = "" });
             }
             else if (LicenseInfo.IsLicenseValid && !LicenseInfo.IsLicenseActive)
             {
-                return RedirectToAction("Register", "License", new { message = "" });
+                return RedirectToAction("Register", "License", new { area = "", message = "" });
             }
 
             // Claims alone are not enough: stored login data must still be readable, or the

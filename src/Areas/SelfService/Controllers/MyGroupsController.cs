@@ -54,9 +54,9 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
         /// </summary>
         private IActionResult CheckLicenseAndAuthentication()
         {
-            if (LicenseInfo.NoLicenseData) { return RedirectToAction("Register", "License", new { message = "" }); }
-            if (LicenseInfo.TrialExpired) { return RedirectToAction("Register", "License", new { message = "" }); }
-            if (LicenseInfo.IsLicenseValid && !LicenseInfo.IsLicenseActive) { return RedirectToAction("Register", "License", new { message = "" }); }
+            if (LicenseInfo.NoLicenseData) { return RedirectToAction("Register", "License", new { area = "", message = "" }); }
+            if (LicenseInfo.TrialExpired) { return RedirectToAction("Register", "License", new { area = "", message = "" }); }
+            if (LicenseInfo.IsLicenseValid && !LicenseInfo.IsLicenseActive) { return RedirectToAction("Register", "License", new { area = "", message = "" }); }
             var loginData = LoginDataManager.GetCurrentLoginData(User, _dataProtectionProvider, _logger);
             if (loginData == null)
             {

@@ -55,24 +55,24 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                 // Each license condition sends the user to registration with an empty returnUrl.
                 // These run before the session check, so an unlicensed request never reaches login
                 // data.
-                return RedirectToAction("Register", "License", new { returnUrl = "" });
+                return RedirectToAction("Register", "License", new { area = "", returnUrl = "" });
             }
             if (LicenseInfo.TrialExpired)
             {
-                return RedirectToAction("Register", "License", new { returnUrl = "" });
+                return RedirectToAction("Register", "License", new { area = "", returnUrl = "" });
             }
             // This only redirects a license that is valid but inactive. A license that is invalid
             // without being a trial is not caught by these three checks.
             if (LicenseInfo.IsLicenseValid && !LicenseInfo.IsLicenseActive)
             {
-                return RedirectToAction("Register", "License", new { returnUrl = "" });
+                return RedirectToAction("Register", "License", new { area = "", returnUrl = "" });
             }
 
             var loginData = LoginDataManager.GetCurrentLoginData(User, _dataProtectionProvider, _logger);
             if (loginData == null)
             {
                 _logger.LogError("Failed to get current user login data");
-                return RedirectToAction("Login", "User", new { returnUrl = "", addMessage = "Session expired! Please log in again." });
+                return RedirectToAction("Login", "User", new { area = "", returnUrl = "", addMessage = "Session expired! Please log in again." });
             }
 
             // A null result means every check passed. Callers return any non-null result straight

@@ -282,6 +282,42 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             return View(new CompleteResetModel { Username = username });
         }
 
+        [HttpPost("complete")]
+        [ValidateAntiForgeryToken]
+        public IActionResult Complete(CompleteResetModel model)
+        {
+            if (!ResetAllowed()) return NotFound();
+            SetBranding();
+            // The password is set for the user that Verify confirmed, whatever the form names.
+            var username = TempData.Peek("VerifiedUsername") as string;
+            if (string.IsNullOrEmpty(username)) return RedirectToAction("Index");
+            if (!ModelState.IsValid) return View(model);
+
+            var ip = HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
+            try
+            {
+                string distinguishedName;
+                using (var context = OpenServiceAccountContext())
+                using (var user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, username)
+                           ?? UserPrincipal.FindByIdentity(context, IdentityType.UserPrincipalName, username))
+                {
+                    if (user == null) throw new InvalidOperationException("The account was not found.");
+                    distinguishedName = user.DistinguishedName;
+                }
+                SetPasswordPreferLdaps(distinguishedName, model.NewPassword);
+                LogAudit(username, "Password Reset", "Password reset completed", ip);
+                ViewData["ResetComplete"] = true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Password reset failed for {User}", username);
+                LogAudit(username, "Password Reset", "Password reset failed: " + ex.Message, ip);
+                ModelState.AddModelError(string.Empty, "The password could not be reset: " + ex.Message);
+            }
+            TempData.Remove("VerifiedUsername");
+            return View(model);
+        }
+
         // ---------- shared low-level helpers ----------
 
         /// <summary>
