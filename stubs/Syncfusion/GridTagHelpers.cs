@@ -69,7 +69,7 @@ public class GridTagHelper : TagHelper
         }
         foreach (var (name, handler) in handlers)
         {
-            js.Append(" o.").Append(name).Append(" = function (args) { return window[").Append(Json(handler)).Append("](args); };");
+            js.Append(" o.").Append(name).Append(" = function (args) { return window[").Append(Json(handler)).Append("].call(this, args); };");
         }
         js.Append(" new ej.grids.Grid(o).appendTo(document.getElementById(").Append(Json(id)).Append(")); };")
           .Append(" if (document.readyState === 'complete') { create(); } else { window.addEventListener('load', create); } })();</script>");

@@ -184,7 +184,9 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
         try
         {
             var pending = await client.GetFromJsonAsync<JsonElement>("/api/Admin/GetAccessRequests?$filter=(tolower(status) eq 'pending')&$top=50");
+            var found = await client.GetFromJsonAsync<JsonElement>("/api/Admin/GetAccessRequests?$filter=contains(tolower(requesterDisplayName),'bob')&$top=50");
             var details = await client.GetFromJsonAsync<JsonElement>($"/api/Admin/GetAccessRequestDetails/{approve}");
+            Assert.Equal(4, found.GetProperty("count").GetInt32());
             Assert.All(pending.GetProperty("result").EnumerateArray(), r => Assert.Equal("Pending", r.GetProperty("status").GetString()));
             Assert.Equal("Bob User", details.GetProperty("requesterDisplayName").GetString());
 

@@ -87,6 +87,11 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
         Assert.Contains("new ej.grids.Grid", await client.GetStringAsync("/Group/List"));
         Assert.Contains("Sales", await client.GetStringAsync("/Group/ViewMembers?dn=" + Uri.EscapeDataString(Sales)));
         Assert.Contains("const minChars = 1", await client.GetStringAsync("/Group/AddMembers?dn=" + Uri.EscapeDataString(Sales)));
+        var multi = await client.PostAsync("/Group/AddMembersMulti", new FormUrlEncodedContent(new[]
+        {
+            new KeyValuePair<string, string>("groupDNs", Sales), new("groupDNs", "CN=Sales Distribution,OU=Groups," + AppFactory.Base),
+        }));
+        Assert.Contains("the &#x27;Sales&#x27;, &#x27;Sales Distribution&#x27; group", await multi.Content.ReadAsStringAsync());
     }
 
     [Fact]
