@@ -109,12 +109,7 @@ public class AccessRequestTests : IClassFixture<AccessRequestTests.Factory>
         }
         finally
         {
-            var ctx = new System.DirectoryServices.DirectoryEntry("LDAP://" + Sales);
-            if (ctx.Properties["member"].Contains(Bob))
-            {
-                ctx.Properties["member"].Remove(Bob);
-                ctx.CommitChanges();
-            }
+            AppFactory.RemoveMember(Sales, Bob);
         }
     }
 

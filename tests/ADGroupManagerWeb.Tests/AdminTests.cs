@@ -201,12 +201,7 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
         }
         finally
         {
-            var group = new System.DirectoryServices.DirectoryEntry("LDAP://" + sales);
-            if (group.Properties["member"].Contains(bob))
-            {
-                group.Properties["member"].Remove(bob);
-                group.CommitChanges();
-            }
+            AppFactory.RemoveMember(sales, bob);
         }
     }
 

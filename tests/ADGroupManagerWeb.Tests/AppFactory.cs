@@ -114,6 +114,19 @@ public class AppFactory : WebApplicationFactory<Program>
     }
 
     /// <summary>
+    /// Takes a member out of a group again, with the stand-in's own identity, when a test put it there.
+    /// </summary>
+    public static void RemoveMember(string groupDn, string memberDn)
+    {
+        using var group = new System.DirectoryServices.DirectoryEntry("LDAP://" + groupDn);
+        if (group.Properties["member"].Contains(memberDn))
+        {
+            group.Properties["member"].Remove(memberDn);
+            group.CommitChanges();
+        }
+    }
+
+    /// <summary>
     /// Subjects of the mails that the SMTP sink has kept.
     /// </summary>
     public static List<string> MailSubjects() =>
