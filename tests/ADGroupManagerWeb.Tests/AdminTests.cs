@@ -133,6 +133,7 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
         Assert.Equal(before + 1, Reports());
         var page = await (await Admin()).GetStringAsync("/Admin/Notifications");
         Assert.DoesNotContain("Never executed", page);
+        Assert.Contains("name=\"IsPasswordSet\" value=\"False\"", page);
         Assert.DoesNotContain("No next execution scheduled", page);
     }
 
