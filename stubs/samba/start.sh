@@ -8,10 +8,11 @@ here=$(cd "$(dirname "$0")" && pwd)
 dir=${ADGM_SAMBA_DIR:-/tmp/adgm-samba}
 adminpass='Adm1n-Pass!2024'
 
-for pkg in samba ldap-utils python3-aiosmtpd; do
+packages="samba samba-ad-provision samba-dsdb-modules winbind ldap-utils python3-aiosmtpd openssl ca-certificates"
+for pkg in $packages; do
     if ! dpkg -s "$pkg" >/dev/null 2>&1; then
         apt-get update -qq
-        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq samba ldap-utils python3-aiosmtpd >/dev/null
+        DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
         break
     fi
 done
