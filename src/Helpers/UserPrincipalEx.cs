@@ -17,42 +17,42 @@ public class UserPrincipalEx : UserPrincipal
     public string Department
     {
         get => Attribute("department");
-        set => ExtensionSet("department", value);
+        set => Attribute("department", value);
     }
 
     [DirectoryProperty("division")]
     public string Division
     {
         get => Attribute("division");
-        set => ExtensionSet("division", value);
+        set => Attribute("division", value);
     }
 
     [DirectoryProperty("company")]
     public string Company
     {
         get => Attribute("company");
-        set => ExtensionSet("company", value);
+        set => Attribute("company", value);
     }
 
     [DirectoryProperty("title")]
     public string JobTitle
     {
         get => Attribute("title");
-        set => ExtensionSet("title", value);
+        set => Attribute("title", value);
     }
 
     [DirectoryProperty("physicalDeliveryOfficeName")]
     public string Office
     {
         get => Attribute("physicalDeliveryOfficeName");
-        set => ExtensionSet("physicalDeliveryOfficeName", value);
+        set => Attribute("physicalDeliveryOfficeName", value);
     }
 
     [DirectoryProperty("employeeNumber")]
     public string EmployeeNumber
     {
         get => Attribute("employeeNumber");
-        set => ExtensionSet("employeeNumber", value);
+        set => Attribute("employeeNumber", value);
     }
 
     new public static UserPrincipalEx FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
@@ -61,4 +61,7 @@ public class UserPrincipalEx : UserPrincipal
     }
 
     private string Attribute(string name) => (ExtensionGet(name).Length != 1) ? null : (string)ExtensionGet(name)[0];
+
+    // An empty value clears the attribute, as the string properties of UserPrincipal do
+    private void Attribute(string name, string value) => ExtensionSet(name, string.IsNullOrEmpty(value) ? null : value);
 }

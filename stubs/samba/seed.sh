@@ -77,7 +77,7 @@ otherMailbox: paula.personal@example.net
 LDIF
 
 # Rights of the managers: a WriteProperty-on-member rule on Sales Distribution (the user) and on
-# Marketing (the managing group); WriteProperty on all properties of Sales and of Alice User
+# Marketing (the managing group); WriteProperty on all properties of Sales, Alice User and Bob User
 # (mmanager), so that group and member fields can be edited.
 member=bf9679c0-0de6-11d0-a285-00aa003049e2
 objsid() { samba-tool "$1" show "$2" -s "$conf" --attributes=objectSid | sed -n 's/^objectSid: //p'; }
@@ -87,3 +87,4 @@ grant "CN=Sales Distribution,OU=Groups" "(OA;;WP;$member;;$mary)"
 grant "CN=Marketing,OU=Groups" "(OA;;WP;$member;;$(objsid group "Marketing Managers"))"
 grant "CN=Sales,OU=Groups" "(A;;WP;;;$mary)"
 grant "CN=Alice User,OU=Staff" "(A;;WP;;;$mary)"
+grant "CN=Bob User,OU=Staff" "(A;;WP;;;$mary)"

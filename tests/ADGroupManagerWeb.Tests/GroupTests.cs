@@ -121,7 +121,9 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
     public async Task EditMemberAndGroup_ChangeTheDirectory_AndAudit()
     {
         var client = await SignedIn("mmanager");
-        var alice = new Member { Name = "Alice User", Username = "auser", DistinguishedName = Alice, FirstName = "Alice", LastName = "User", JobTitle = "Tester", Department = "QA", Type = "User" };
+        var alice = new Member { Name = "Alice User", Username = "auser", DistinguishedName = Alice, FirstName = "Alice", LastName = "User", JobTitle = "Tester", Department = "QA", Type = "User",
+            // the edit dialog posts the empty fields as ""
+            Description = "", Office = "", Company = "", EmployeeID = "", EmployeeNumber = "", TelephoneNumber = "" };
         var sales = new ManagedGroup { Name = "Sales", DistinguishedName = Sales, Description = "Sales team (edited)" };
         try
         {
@@ -129,6 +131,7 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
             Assert.True((await client.PutAsJsonAsync("/api/Manager", sales)).IsSuccessStatusCode);
 
             Assert.Equal(new[] { "QA" }, AppFactory.Directory(Alice, "department"));
+            Assert.Empty(AppFactory.Directory(Alice, "physicalDeliveryOfficeName"));
             Assert.Equal(new[] { "Sales team (edited)" }, AppFactory.Directory(Sales, "description"));
             Assert.True(_app.Db(db => db.AuditDataLogs.Any(l => l.Type == LoggingData.AUDIT_TYPE_EDIT_MEMBER && l.Details.Contains("'Sales' -> 'QA'"))));
             Assert.True(_app.Db(db => db.AuditDataLogs.Any(l => l.Type == LoggingData.AUDIT_TYPE_EDIT_GROUP && l.GroupName == "Sales")));
@@ -136,7 +139,7 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
         finally
         {
             alice.Department = "Sales";
-            alice.JobTitle = null;
+            alice.JobTitle = "";
             sales.Description = "Sales group";
             await client.PutAsJsonAsync("/api/Members", alice);
             await client.PutAsJsonAsync("/api/Manager", sales);
