@@ -43,9 +43,11 @@ public class ResetVerificationService
 
     /// <summary>
     /// Makes a new code for the username and sends it to the destination; a locked-out username
-    /// gets none. The hint shows only part of the destination.
+    /// gets none. The hint shows only part of the destination. With NotifyUserOnResetAttempt the
+    /// mail with the code carries a notice of the attempt; a code sent by SMS has the notice mailed
+    /// to noticeEmail.
     /// </summary>
-    public SendResult GenerateAndSend(string username, string method, string destination, string ip)
+    public SendResult GenerateAndSend(string username, string method, string destination, string ip, string noticeEmail = null)
     {
         using var scope = _scopeFactory.CreateScope();
         var settings = scope.ServiceProvider.GetRequiredService<SettingsHelper>().SelfServiceSettings;
@@ -63,6 +65,8 @@ public class ResetVerificationService
             entry.Expires = DateTime.Now.AddMinutes(settings.VerificationCodeExpiryMin);
             entry.FailedAttempts = 0;
 
+            var notice = $"<p>A password reset was requested for your account {WebUtilityEncode(username)} from {WebUtilityEncode(ip)}. If this was not you, tell your administrator.</p>";
+            var mail = scope.ServiceProvider.GetRequiredService<EmailHelper>();
             try
             {
                 if (method == "sms")
@@ -70,15 +74,19 @@ public class ResetVerificationService
                     TwilioClient.Init(settings.TwilioAccountSid, settings.TwilioAuthToken);
                     MessageResource.Create(to: new PhoneNumber(destination), from: new PhoneNumber(settings.TwilioFromNumber),
                         body: $"Your password reset code is {code}. It expires in {settings.VerificationCodeExpiryMin} minutes.");
+                    if (settings.NotifyUserOnResetAttempt && !string.IsNullOrEmpty(noticeEmail))
+                    {
+                        mail.SendRequestEmailAsync("Password reset requested", notice, noticeEmail).GetAwaiter().GetResult();
+                    }
                 }
                 else
                 {
                     var body = $"<p>Your password reset code is <strong>{code}</strong>. It expires in {settings.VerificationCodeExpiryMin} minutes.</p>";
                     if (settings.NotifyUserOnResetAttempt)
                     {
-                        body += $"<p>A password reset was requested for your account {WebUtilityEncode(username)} from {WebUtilityEncode(ip)}. If this was not you, tell your administrator.</p>";
+                        body += notice;
                     }
-                    scope.ServiceProvider.GetRequiredService<EmailHelper>().SendRequestEmailAsync("Password reset code", body, destination).GetAwaiter().GetResult();
+                    mail.SendRequestEmailAsync("Password reset code", body, destination).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)

@@ -21,7 +21,7 @@ public class SelfServiceSettings
     public string EditableFields { get; set; } = "";
 
     // How a user proves identity before resetting their password.
-    // "email" or "sms"
+    // "email", "sms" or "both" (SMS where a phone number is on file, else email)
     [Display(Name = "Verification method")]
     public string VerificationMethod { get; set; } = "email";
 

@@ -116,13 +116,17 @@ public class SelfServiceTests : IClassFixture<SelfServiceTests.Factory>
         var code = LastCode("alice.personal@example.net");
         var wrong = await (await Verify(client, code == "000000" ? "111111" : "000000")).Content.ReadAsStringAsync();
         var right = await Verify(client, code);
-        var complete = await AppFactory.PostForm(client, "/selfservice/password/reset/complete", "/selfservice/password/reset/complete",
+        Task<HttpResponseMessage> Complete() => AppFactory.PostForm(client, "/selfservice/password/reset/complete", "/selfservice/password/reset/complete",
             new() { ["Username"] = "auser", ["NewPassword"] = "R3set-Passw0rd!", ["ConfirmPassword"] = "R3set-Passw0rd!" });
+        var complete = await Complete();
+        // a failed last step can be tried again on the same page
+        var again = await Complete();
 
         Assert.Contains("a***@example.net", verifyPage);
         Assert.Contains("That code is invalid or has expired.", wrong);
         Assert.Equal("/selfservice/password/reset/complete", right.Headers.Location?.OriginalString);
         Assert.Contains("The password could not be reset", await complete.Content.ReadAsStringAsync());
+        Assert.Contains("The password could not be reset", await again.Content.ReadAsStringAsync());
         Assert.True(_app.Db(db => db.SelfServiceAuditLogs.Any(l => l.Username == "auser" && l.Details.StartsWith("Password reset failed"))));
     }
 
@@ -159,6 +163,9 @@ public class SelfServiceTests : IClassFixture<SelfServiceTests.Factory>
         });
         var outbox = Environment.GetEnvironmentVariable("ADGM_SMS_OUTBOX");
         int before = File.Exists(outbox) ? File.ReadAllLines(outbox).Length : 0;
+        int Notices() => System.IO.Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("ADGM_MAIL_DIR"), "new"))
+            .Select(File.ReadAllText).Count(m => m.Contains("Subject: Password reset requested") && m.Contains("alice.personal@example.net"));
+        int noticesBefore = Notices();
 
         var verifyPage = await Start(_app.Client(), "auser");
         var admin = _app.Client();
@@ -168,6 +175,7 @@ public class SelfServiceTests : IClassFixture<SelfServiceTests.Factory>
         Assert.Contains("by SMS to ********1111", verifyPage);
         Assert.Contains("\"to\": \"+15550001111\"", File.ReadAllLines(outbox).Last());
         Assert.Equal(before + 1, File.ReadAllLines(outbox).Length);
+        Assert.Equal(noticesBefore + 1, Notices());
         Assert.Contains("Twilio credentials valid. Account status: active", test);
     }
 

@@ -132,6 +132,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             var chosenMethod = selfService.VerificationMethod; // email | sms | both
             string destination = null;
             string destinationMethod = null;
+            string noticeEmail = null;
 
             // Look the user up through the service account (so we can read the personal
             // email/phone attributes), by sAMAccountName first and then by UPN.
@@ -157,6 +158,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                                 // SMS account SID is set; email is used only otherwise.
                                 destination = personalPhone;
                                 destinationMethod = "sms";
+                                noticeEmail = personalEmail;
                             }
                             // Email fallback (or email-only mode, or 'both' with no phone).
                             else if ((chosenMethod == "email" || chosenMethod == "both")
@@ -195,7 +197,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             string method = "email";
             if (destination != null && destinationMethod != null)
             {
-                var result = _verificationService.GenerateAndSend(model.Username, destinationMethod, destination, ip);
+                var result = _verificationService.GenerateAndSend(model.Username, destinationMethod, destination, ip, noticeEmail);
                 hint = result.DestinationHint ?? "";
                 // The service's own method wins; the chosen channel is only used when it returns
                 // none.
@@ -307,6 +309,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                 SetPasswordPreferLdaps(distinguishedName, model.NewPassword);
                 LogAudit(username, "Password Reset", "Password reset completed", ip);
                 ViewData["ResetComplete"] = true;
+                TempData.Remove("VerifiedUsername");
             }
             catch (Exception ex)
             {
@@ -314,7 +317,6 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                 LogAudit(username, "Password Reset", "Password reset failed: " + ex.Message, ip);
                 ModelState.AddModelError(string.Empty, "The password could not be reset: " + ex.Message);
             }
-            TempData.Remove("VerifiedUsername");
             return View(model);
         }
 
