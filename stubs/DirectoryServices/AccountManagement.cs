@@ -8,20 +8,15 @@ namespace System.DirectoryServices.AccountManagement;
 
 public enum ContextType
 {
-    Machine = 0,
     Domain = 1,
-    ApplicationDirectory = 2,
 }
 
 [Flags]
 public enum ContextOptions
 {
     Negotiate = 1,
-    SimpleBind = 2,
-    SecureSocketLayer = 4,
     Signing = 8,
     Sealing = 16,
-    ServerBind = 32,
 }
 
 public enum IdentityType
@@ -31,7 +26,6 @@ public enum IdentityType
     UserPrincipalName = 2,
     DistinguishedName = 3,
     Sid = 4,
-    Guid = 5,
 }
 
 public class PrincipalException : Exception
@@ -66,6 +60,13 @@ public class MultipleMatchesException : PrincipalException
     }
 }
 
+public class PrincipalServerDownException : PrincipalException
+{
+    public PrincipalServerDownException(string message, Exception inner) : base(message, inner)
+    {
+    }
+}
+
 public class PasswordException : PrincipalException
 {
     public PasswordException(string message, Exception inner) : base(message, inner)
@@ -84,23 +85,23 @@ public sealed class DirectoryObjectClassAttribute : Attribute
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class DirectoryRdnPrefixAttribute : Attribute
 {
-    public DirectoryRdnPrefixAttribute(string rdnPrefix) => RdnPrefix = rdnPrefix;
-
-    public string RdnPrefix { get; }
+    public DirectoryRdnPrefixAttribute(string rdnPrefix)
+    {
+    }
 }
 
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
 public sealed class DirectoryPropertyAttribute : Attribute
 {
-    public DirectoryPropertyAttribute(string schemaAttributeName) => SchemaAttributeName = schemaAttributeName;
-
-    public string SchemaAttributeName { get; }
+    public DirectoryPropertyAttribute(string schemaAttributeName)
+    {
+    }
 }
 
 /// <summary>
-/// The domain to work in (name: the server to reach, the configured one when empty), the container
-/// searches start from (the domain root when empty), and the account to bind with (the configured
-/// identity when none is given). The bind happens on first use, so bad credentials throw there.
+/// The domain to work in (name: the server to reach, the configured one when empty; searches start
+/// at its root), and the account to bind with. Given credentials are bound at once, so bad ones
+/// throw here; without them the configured identity binds on first use.
 /// </summary>
 public class PrincipalContext : IDisposable
 {
@@ -114,10 +115,6 @@ public class PrincipalContext : IDisposable
     {
     }
 
-    public PrincipalContext(ContextType contextType, string name, string container) : this(contextType, name, container, null, null)
-    {
-    }
-
     public PrincipalContext(ContextType contextType, string name, string userName, string password)
         : this(contextType, name, null, userName, password)
     {
@@ -128,20 +125,30 @@ public class PrincipalContext : IDisposable
     {
     }
 
+    /// <summary>
+    /// The app passes no container; the options are not needed over LDAPS.
+    /// </summary>
     public PrincipalContext(ContextType contextType, string name, string container, ContextOptions options, string userName, string password)
     {
         ContextType = contextType;
         Name = name;
-        Container = container;
-        Options = options;
         UserName = userName;
         Password = password;
+        if (!string.IsNullOrEmpty(userName))
+        {
+            try
+            {
+                _connection = Ldap.Connect(name, userName, password);
+            }
+            catch (Exception ex) when (ex is LdapException || ex is DirectoryServicesCOMException { ErrorCode: unchecked((int)0x8007203A) })
+            {
+                throw new PrincipalServerDownException("The server could not be contacted. " + ex.Message, ex);
+            }
+        }
     }
 
     public ContextType ContextType { get; }
     public string Name { get; }
-    public string Container { get; }
-    public ContextOptions Options { get; }
     public string UserName { get; }
     internal string Password { get; }
 
@@ -149,7 +156,7 @@ public class PrincipalContext : IDisposable
 
     internal LdapConnection Connection => _connection ??= Ldap.Connect(Name, UserName, Password);
 
-    internal string SearchBase => string.IsNullOrEmpty(Container) ? Ldap.Root(Name).DefaultNamingContext : Container;
+    internal string SearchBase => Ldap.Root(Name).DefaultNamingContext;
 
     internal string PathOf(string dn) => "LDAP://" + ConnectedServer + "/" + dn.Replace("/", "\\/");
 
@@ -168,16 +175,13 @@ public abstract class Principal : IDisposable
 {
     private Dictionary<string, object[]> _attributes = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, object[]> _changes = new(StringComparer.OrdinalIgnoreCase);
+    private DirectoryEntry _entry;
 
     protected Principal()
     {
     }
 
     protected PrincipalContext ContextRaw { get; set; }
-
-    public PrincipalContext Context => ContextRaw;
-
-    public ContextType ContextType => ContextRaw.ContextType;
 
     internal string Dn { get; set; }
 
@@ -203,26 +207,22 @@ public abstract class Principal : IDisposable
         set => Set("sAMAccountName", value);
     }
 
-    public string UserPrincipalName
-    {
-        get => Single("userPrincipalName");
-        set => Set("userPrincipalName", value);
-    }
-
     /// <summary>
     /// Null for objects without a SID, such as contacts.
     /// </summary>
     public SecurityIdentifier Sid => Get("objectSid").FirstOrDefault() is byte[] bytes ? new SecurityIdentifier(bytes, 0) : null;
 
-    public Guid? Guid => Get("objectGUID").FirstOrDefault() is byte[] bytes ? new Guid(bytes) : null;
-
     public string StructuralObjectClass => Get("objectClass").LastOrDefault() as string;
 
     /// <summary>
-    /// A DirectoryEntry for the object, bound with the context's credentials.
+    /// The principal's own DirectoryEntry for the object, bound with the context's credentials;
+    /// Dispose closes it.
     /// </summary>
-    public object GetUnderlyingObject() => new DirectoryEntry(ContextRaw.PathOf(Dn), ContextRaw.UserName, ContextRaw.Password);
+    public object GetUnderlyingObject() => _entry ??= new DirectoryEntry(ContextRaw.PathOf(Dn), ContextRaw.UserName, ContextRaw.Password);
 
+    /// <summary>
+    /// Hidden by GeneralPrincipal's own.
+    /// </summary>
     public static Principal FindByIdentity(PrincipalContext context, string identityValue) =>
         FindByIdentityWithType(context, typeof(GeneralObject), identityValue);
 
@@ -243,14 +243,12 @@ public abstract class Principal : IDisposable
     {
         var group = GroupPrincipal.FindByIdentity(context, identityType, identityValue)
             ?? throw new NoMatchingPrincipalException("No principal matching the specified parameters was found.");
-        return IsMemberOf(group);
+        return group.Members.Contains(this);
     }
-
-    public bool IsMemberOf(GroupPrincipal group) => group.Members.Contains(this);
 
     internal bool IsMemberOfNested(GroupPrincipal group) =>
         Ldap.Search(ContextRaw.Connection, Dn, "(memberOf:" + Ldap.InChain + ":=" + Ldap.EscapeFilter(group.Dn) + ")",
-            Protocols.SearchScope.Base, new[] { "distinguishedName" }, paged: false).Count > 0 || IsMemberOf(group);
+            Protocols.SearchScope.Base, new[] { "distinguishedName" }, paged: false).Count > 0 || group.Members.Contains(this);
 
     /// <summary>
     /// The groups this object is a direct member of, and its primary group.
@@ -275,23 +273,15 @@ public abstract class Principal : IDisposable
 
     public void Save() => Save(ContextRaw);
 
+    /// <summary>
+    /// Writes the changes of an object found in the directory.
+    /// </summary>
     public virtual void Save(PrincipalContext context)
     {
         ContextRaw ??= context;
         var changes = _changes.Select(c => Ldap.Modification(c.Key, DirectoryAttributeOperation.Replace, c.Value))
             .Concat(PendingChanges()).ToList();
-        if (Dn == null)
-        {
-            var prefix = GetType().GetCustomAttributes<DirectoryRdnPrefixAttribute>(true).FirstOrDefault()?.RdnPrefix ?? "CN";
-            Dn = prefix + "=" + (Single("cn") ?? SamAccountName) + "," + context.SearchBase;
-            var add = new AddRequest(Dn, ObjectClass(GetType()));
-            foreach (var change in changes)
-            {
-                add.Attributes.Add(new DirectoryAttribute(change.Name, change.Cast<object>().ToArray()));
-            }
-            Ldap.Send(context.Connection, add);
-        }
-        else if (changes.Count > 0)
+        if (changes.Count > 0)
         {
             Ldap.Send(context.Connection, new ModifyRequest(Dn, changes.ToArray()));
         }
@@ -301,6 +291,8 @@ public abstract class Principal : IDisposable
 
     public void Dispose()
     {
+        _entry?.Dispose();
+        _entry = null;
     }
 
     protected object[] ExtensionGet(string attribute) => Get(attribute);
@@ -356,7 +348,8 @@ public abstract class Principal : IDisposable
 
     /// <summary>
     /// Without an identity type the value is tried as sAMAccountName, userPrincipalName,
-    /// distinguishedName, SID, GUID and name; two hits throw MultipleMatchesException.
+    /// distinguishedName, SID, GUID and name; two hits throw MultipleMatchesException. A
+    /// distinguished name is searched for too, so one that is unknown or malformed finds nothing.
     /// </summary>
     private static Principal Find(PrincipalContext context, Type type, IdentityType? identityType, string value)
     {
@@ -365,8 +358,6 @@ public abstract class Principal : IDisposable
             throw new ArgumentException("The identity value is empty.", nameof(value));
         }
         string sam = value.Contains('\\') ? value[(value.IndexOf('\\') + 1)..] : value;
-        string baseDn = context.SearchBase;
-        var scope = Protocols.SearchScope.Subtree;
         string identity;
         switch (identityType)
         {
@@ -380,15 +371,10 @@ public abstract class Principal : IDisposable
                 identity = "(userPrincipalName=" + Ldap.EscapeFilter(value) + ")";
                 break;
             case IdentityType.DistinguishedName:
-                identity = "(objectClass=*)";
-                baseDn = value;
-                scope = Protocols.SearchScope.Base;
+                identity = "(distinguishedName=" + Ldap.EscapeFilter(value) + ")";
                 break;
             case IdentityType.Sid:
                 identity = "(objectSid=" + Ldap.EscapeBinary(new SecurityIdentifier(value).ToBytes()) + ")";
-                break;
-            case IdentityType.Guid:
-                identity = "(objectGUID=" + Ldap.EscapeBinary(System.Guid.Parse(value).ToByteArray()) + ")";
                 break;
             default:
                 var any = new StringBuilder("(|");
@@ -411,15 +397,8 @@ public abstract class Principal : IDisposable
                 break;
         }
 
-        List<SearchResultEntry> hits;
-        try
-        {
-            hits = Ldap.Search(context.Connection, baseDn, "(&" + ClassFilter(type) + identity + ")", scope, null, paged: false);
-        }
-        catch (DirectoryOperationException ex) when (ex.Response.ResultCode == ResultCode.NoSuchObject)
-        {
-            return null;
-        }
+        var hits = Ldap.Search(context.Connection, context.SearchBase, "(&" + ClassFilter(type) + identity + ")",
+            Protocols.SearchScope.Subtree, null, paged: false);
         if (hits.Count > 1)
         {
             throw new MultipleMatchesException("Multiple principals contain a matching Identity.");
@@ -443,7 +422,7 @@ public abstract class Principal : IDisposable
     }
 }
 
-public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
+public class PrincipalSearchResult<T> : IEnumerable<T>
 {
     private readonly List<T> _items;
 
@@ -452,10 +431,6 @@ public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
     public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-    public void Dispose()
-    {
-    }
 }
 
 public class UserPrincipal : Principal
@@ -523,7 +498,7 @@ public class UserPrincipal : Principal
         static byte[] Quoted(string password) => Encoding.Unicode.GetBytes("\"" + password + "\"");
         try
         {
-            Context.Connection.SendRequest(new ModifyRequest(Dn,
+            ContextRaw.Connection.SendRequest(new ModifyRequest(Dn,
                 Ldap.Modification("unicodePwd", DirectoryAttributeOperation.Delete, new object[] { Quoted(oldPassword) }),
                 Ldap.Modification("unicodePwd", DirectoryAttributeOperation.Add, new object[] { Quoted(newPassword) })));
         }
@@ -546,9 +521,6 @@ public class ComputerPrincipal : Principal
         ContextRaw = context ?? throw new ArgumentNullException(nameof(context));
     }
 
-    public static new ComputerPrincipal FindByIdentity(PrincipalContext context, string identityValue) =>
-        (ComputerPrincipal)FindByIdentityWithType(context, typeof(ComputerPrincipal), identityValue);
-
     public static new ComputerPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue) =>
         (ComputerPrincipal)FindByIdentityWithType(context, typeof(ComputerPrincipal), identityType, identityValue);
 }
@@ -565,7 +537,6 @@ public class GroupPrincipal : Principal
     public GroupPrincipal(PrincipalContext context, string samAccountName) : this(context)
     {
         SamAccountName = samAccountName;
-        Set("cn", samAccountName);
     }
 
     public PrincipalCollection Members => _members ??= new PrincipalCollection(this);
@@ -597,7 +568,7 @@ public class GroupPrincipal : Principal
         int start = 0;
         while (true)
         {
-            var entry = Ldap.Search(Context.Connection, Dn, "(objectClass=*)", Protocols.SearchScope.Base,
+            var entry = Ldap.Search(ContextRaw.Connection, Dn, "(objectClass=*)", Protocols.SearchScope.Base,
                 new[] { "member;range=" + start + "-*" }, paged: false).Single();
             var attribute = entry.Attributes.Values.Cast<DirectoryAttribute>()
                 .FirstOrDefault(a => a.Name.StartsWith("member", StringComparison.OrdinalIgnoreCase));
@@ -620,7 +591,7 @@ public class GroupPrincipal : Principal
 /// <summary>
 /// A group's members; additions and removals are written by the group's Save.
 /// </summary>
-public class PrincipalCollection : IEnumerable<Principal>
+public class PrincipalCollection
 {
     private readonly GroupPrincipal _group;
     private readonly List<string> _added = new();
@@ -670,15 +641,6 @@ public class PrincipalCollection : IEnumerable<Principal>
         _added.Contains(principal.Dn, StringComparer.OrdinalIgnoreCase)
         || (!_removed.Contains(principal.Dn, StringComparer.OrdinalIgnoreCase)
             && (_group.MemberDns().Contains(principal.Dn, StringComparer.OrdinalIgnoreCase) || IsPrimaryGroupOf(principal)));
-
-    public int Count => Enumerable.Count(this);
-
-    public IEnumerator<Principal> GetEnumerator() =>
-        _group.MemberDns().Except(_removed, StringComparer.OrdinalIgnoreCase).Concat(_added)
-            .Select(dn => Principal.FindByIdentity(_group.Context, IdentityType.DistinguishedName, dn))
-            .Where(p => p != null).GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
     private bool IsPrimaryGroupOf(Principal principal) =>
         principal.Get("primaryGroupID").FirstOrDefault() is int rid && rid == _group.Rid

@@ -7,43 +7,40 @@ namespace System.DirectoryServices;
 [Flags]
 public enum AuthenticationTypes
 {
-    None = 0,
     Secure = 1,
-    Encryption = 2,
-    SecureSocketsLayer = 2,
-    ReadonlyServer = 4,
-    Anonymous = 16,
-    FastBind = 32,
-    Signing = 64,
-    Sealing = 128,
-    Delegation = 256,
-    ServerBind = 512,
 }
 
 public enum SearchScope
 {
     Base = 0,
-    OneLevel = 1,
     Subtree = 2,
 }
 
 /// <summary>
-/// A directory error: ErrorCode carries the HRESULT (or the LDAP result code), Message the server's text.
+/// A directory error: ErrorCode carries the HRESULT, Message the server's text. An LDAP result
+/// code becomes the HRESULT that ADSI gives it: 0x8007 and the Win32 error the code stands for.
 /// </summary>
 public class DirectoryServicesCOMException : COMException
 {
+    private static readonly Dictionary<ResultCode, int> Win32Errors = new()
+    {
+        [ResultCode.OperationsError] = 0x2020, [ResultCode.NoSuchAttribute] = 0x200A,
+        [ResultCode.UndefinedAttributeType] = 0x200C, [ResultCode.ConstraintViolation] = 0x202F,
+        [ResultCode.AttributeOrValueExists] = 0x200D, [ResultCode.InvalidAttributeSyntax] = 0x200B,
+        [ResultCode.NoSuchObject] = 0x2030, [ResultCode.InvalidDNSyntax] = 0x2032,
+        [ResultCode.InsufficientAccessRights] = 0x2098, [ResultCode.Busy] = 0x200E, [ResultCode.Unavailable] = 0x200F,
+        [ResultCode.UnwillingToPerform] = 0x2035, [ResultCode.NamingViolation] = 0x2037,
+        [ResultCode.ObjectClassViolation] = 0x2014, [ResultCode.EntryAlreadyExists] = 0x1392,
+    };
+
     public DirectoryServicesCOMException(int errorCode, string message) : base(message, errorCode)
     {
     }
 
     internal DirectoryServicesCOMException(ResultCode resultCode, string message)
-        : base(message, unchecked((int)0x80072000) + (int)resultCode)
+        : base(message, unchecked((int)0x80070000) | Win32Errors.GetValueOrDefault(resultCode, 0x2095))
     {
-        ExtendedError = (int)resultCode;
     }
-
-    public int ExtendedError { get; }
-    public string ExtendedErrorMessage => Message;
 }
 
 /// <summary>
@@ -65,12 +62,14 @@ public class DirectoryEntry : IDisposable
     {
     }
 
+    /// <summary>
+    /// The authentication type is not needed over LDAPS.
+    /// </summary>
     public DirectoryEntry(string path, string username, string password, AuthenticationTypes authenticationType)
     {
         Path = path;
         Username = username;
         Password = password;
-        AuthenticationType = authenticationType;
     }
 
     internal string Server { get; private set; }
@@ -90,7 +89,6 @@ public class DirectoryEntry : IDisposable
 
     public string Username { get; set; }
     public string Password { get; set; }
-    public AuthenticationTypes AuthenticationType { get; set; }
 
     internal LdapConnection Connection => _connection ??= Ldap.Connect(Server, Username, Password);
 
@@ -117,11 +115,7 @@ public class DirectoryEntry : IDisposable
         }
     }
 
-    public string Name => DistinguishedName.Split(',')[0];
-
     public string SchemaClassName => Properties["objectClass"].Cast<object>().LastOrDefault() as string;
-
-    public Guid Guid => Properties["objectGUID"].Value is byte[] bytes ? new Guid(bytes) : Guid.Empty;
 
     public ActiveDirectorySecurity ObjectSecurity
     {
@@ -134,12 +128,6 @@ public class DirectoryEntry : IDisposable
                 : Array.Empty<byte>();
             return new ActiveDirectorySecurity(sd, Connection, Server);
         }
-    }
-
-    public void RefreshCache()
-    {
-        _properties = null;
-        Load();
     }
 
     /// <summary>
@@ -238,7 +226,7 @@ public class DirectoryEntry : IDisposable
 /// <summary>
 /// The attributes of an entry by name, case-insensitively; a missing name gives an empty collection.
 /// </summary>
-public class PropertyCollection : IEnumerable
+public class PropertyCollection
 {
     private readonly Dictionary<string, PropertyValueCollection> _values = new(StringComparer.OrdinalIgnoreCase);
 
@@ -255,13 +243,7 @@ public class PropertyCollection : IEnumerable
         }
     }
 
-    public int Count => _values.Values.Count(v => v.Count > 0);
-
-    public ICollection PropertyNames => _values.Where(v => v.Value.Count > 0).Select(v => v.Key).ToList();
-
     public bool Contains(string propertyName) => _values.TryGetValue(propertyName, out var values) && values.Count > 0;
-
-    public IEnumerator GetEnumerator() => _values.Values.Where(v => v.Count > 0).GetEnumerator();
 
     internal void Set(string name, object[] values) => _values[name.Split(';')[0]] = new PropertyValueCollection(name.Split(';')[0], values);
 
@@ -269,32 +251,23 @@ public class PropertyCollection : IEnumerable
 }
 
 /// <summary>
-/// The values of one attribute; Value, Add, Remove and Clear are written by CommitChanges, in order.
+/// The values of one attribute; Value, Add and Remove are written by CommitChanges, in order.
 /// </summary>
 public class PropertyValueCollection : IEnumerable
 {
+    private readonly string _name;
     private readonly List<object> _values;
     private readonly List<DirectoryAttributeModification> _changes = new();
 
     internal PropertyValueCollection(string name, object[] values)
     {
-        PropertyName = name;
+        _name = name;
         _values = values.ToList();
     }
 
-    public string PropertyName { get; }
-
     public int Count => _values.Count;
 
-    public object this[int index]
-    {
-        get => _values[index];
-        set
-        {
-            _values[index] = value;
-            Replace();
-        }
-    }
+    public object this[int index] => _values[index];
 
     /// <summary>
     /// Null with no value, the value itself with one, an array with several. Setting null clears
@@ -314,42 +287,26 @@ public class PropertyValueCollection : IEnumerable
             {
                 _values.Add(value);
             }
-            Replace();
+            _changes.Add(Ldap.Modification(_name, DirectoryAttributeOperation.Replace, _values));
         }
     }
 
     public int Add(object value)
     {
         _values.Add(value);
-        _changes.Add(Ldap.Modification(PropertyName, DirectoryAttributeOperation.Add, new[] { value }));
+        _changes.Add(Ldap.Modification(_name, DirectoryAttributeOperation.Add, new[] { value }));
         return _values.Count - 1;
-    }
-
-    public void AddRange(object[] values)
-    {
-        foreach (var value in values)
-        {
-            Add(value);
-        }
     }
 
     public void Remove(object value)
     {
         _values.Remove(value);
-        _changes.Add(Ldap.Modification(PropertyName, DirectoryAttributeOperation.Delete, new[] { value }));
-    }
-
-    public void Clear()
-    {
-        _values.Clear();
-        Replace();
+        _changes.Add(Ldap.Modification(_name, DirectoryAttributeOperation.Delete, new[] { value }));
     }
 
     public bool Contains(object value) => _values.Contains(value);
 
     public IEnumerator GetEnumerator() => _values.GetEnumerator();
-
-    private void Replace() => _changes.Add(Ldap.Modification(PropertyName, DirectoryAttributeOperation.Replace, _values));
 
     internal List<DirectoryAttributeModification> TakeChanges()
     {

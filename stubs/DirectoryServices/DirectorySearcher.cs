@@ -26,11 +26,6 @@ public class DirectorySearcher : IDisposable
         Filter = filter;
     }
 
-    public DirectorySearcher(string filter)
-    {
-        Filter = filter;
-    }
-
     public DirectoryEntry SearchRoot { get; set; }
 
     /// <summary>
@@ -49,12 +44,9 @@ public class DirectorySearcher : IDisposable
     public StringCollection PropertiesToLoad { get; } = new();
     public SearchScope SearchScope { get; set; } = SearchScope.Subtree;
     public int PageSize { get; set; }
-    public int SizeLimit { get; set; }
     public bool CacheResults { get; set; } = true;
-    public TimeSpan ClientTimeout { get; set; }
-    public TimeSpan ServerTimeLimit { get; set; }
 
-    public SearchResultCollection FindAll() => Find(SizeLimit);
+    public SearchResultCollection FindAll() => Find(0);
 
     /// <summary>
     /// The first hit, or null when there is none.
@@ -128,22 +120,16 @@ public class SearchResult
 /// Attribute values of a hit, by lower-case name, looked up case-insensitively; a missing name
 /// gives an empty collection. A ranged attribute keeps the name the server gives it.
 /// </summary>
-public class ResultPropertyCollection : IEnumerable
+public class ResultPropertyCollection
 {
     private readonly Dictionary<string, ResultPropertyValueCollection> _values = new(StringComparer.OrdinalIgnoreCase);
 
     public ResultPropertyValueCollection this[string name] =>
         _values.TryGetValue(name, out var values) ? values : new ResultPropertyValueCollection(Array.Empty<object>());
 
-    public int Count => _values.Count;
-
     public ICollection PropertyNames => _values.Keys.ToList();
 
-    public ICollection Values => _values.Values.ToList();
-
     public bool Contains(string propertyName) => _values.ContainsKey(propertyName);
-
-    public IEnumerator GetEnumerator() => _values.Values.GetEnumerator();
 
     internal void Set(string name, object[] values) => _values[name.ToLowerInvariant()] = new ResultPropertyValueCollection(values);
 }
@@ -157,8 +143,6 @@ public class ResultPropertyValueCollection : IEnumerable<object>
     public int Count => _values.Length;
 
     public object this[int index] => _values[index];
-
-    public bool Contains(object value) => _values.Contains(value);
 
     public IEnumerator<object> GetEnumerator() => ((IEnumerable<object>)_values).GetEnumerator();
 

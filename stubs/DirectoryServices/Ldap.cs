@@ -26,7 +26,6 @@ internal static class Ldap
     {
         public string DefaultNamingContext;
         public string ConfigurationNamingContext;
-        public string DnsHostName;
         public string NetBiosName;
         public string DnsDomain => DnToDns(DefaultNamingContext);
     }
@@ -52,12 +51,11 @@ internal static class Ldap
         using var connection = Open(name);
         connection.AuthType = AuthType.Anonymous;
         var entry = Search(connection, "", "(objectClass=*)", Protocols.SearchScope.Base,
-            new[] { "defaultNamingContext", "configurationNamingContext", "dnsHostName" }, paged: false).Single();
+            new[] { "defaultNamingContext", "configurationNamingContext" }, paged: false).Single();
         return new RootDse
         {
             DefaultNamingContext = First(entry, "defaultNamingContext"),
             ConfigurationNamingContext = First(entry, "configurationNamingContext"),
-            DnsHostName = First(entry, "dnsHostName"),
         };
     });
 

@@ -13,11 +13,6 @@ namespace System.Security.Principal
         public abstract string Value { get; }
 
         public override string ToString() => Value;
-
-        public override bool Equals(object obj) => obj is IdentityReference other && other.GetType() == GetType()
-            && string.Equals(other.Value, Value, StringComparison.OrdinalIgnoreCase);
-
-        public override int GetHashCode() => Value.ToUpperInvariant().GetHashCode();
     }
 
     public sealed class NTAccount : IdentityReference
@@ -70,7 +65,7 @@ namespace System.Security.Principal
 
         public override string Value => "S-" + _revision + "-" + _authority + string.Concat(_subAuthorities.Select(s => "-" + s));
 
-        public SecurityIdentifier AccountDomainSid => _subAuthorities.Length > 1 && _subAuthorities[0] == 21
+        internal SecurityIdentifier AccountDomainSid => _subAuthorities.Length > 1 && _subAuthorities[0] == 21
             ? new SecurityIdentifier(string.Join("-", Value.Split('-').SkipLast(1)))
             : null;
 
@@ -98,7 +93,7 @@ namespace System.Security.Principal
     /// </summary>
     public class WindowsIdentity : ClaimsIdentity
     {
-        public WindowsIdentity(string name) : base(new[] { new Claim(ClaimTypes.Name, name) }, "Negotiate")
+        private WindowsIdentity(string name) : base(new[] { new Claim(ClaimTypes.Name, name) }, "Negotiate")
         {
         }
 
@@ -135,19 +130,14 @@ namespace System.Security.AccessControl
 
     public abstract class AuthorizationRule
     {
-        protected AuthorizationRule(IdentityReference identity, bool isInherited)
-        {
-            IdentityReference = identity;
-            IsInherited = isInherited;
-        }
+        protected AuthorizationRule(IdentityReference identity) => IdentityReference = identity;
 
         public IdentityReference IdentityReference { get; }
-        public bool IsInherited { get; }
     }
 
     public abstract class AccessRule : AuthorizationRule
     {
-        protected AccessRule(IdentityReference identity, bool isInherited, AccessControlType type) : base(identity, isInherited)
+        protected AccessRule(IdentityReference identity, AccessControlType type) : base(identity)
         {
             AccessControlType = type;
         }
@@ -161,10 +151,6 @@ namespace System.Security.AccessControl
 
         internal AuthorizationRuleCollection(List<AuthorizationRule> rules) => _rules = rules;
 
-        public int Count => _rules.Count;
-
-        public AuthorizationRule this[int index] => _rules[index];
-
         public IEnumerator<AuthorizationRule> GetEnumerator() => _rules.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -176,40 +162,22 @@ namespace System.DirectoryServices
     [Flags]
     public enum ActiveDirectoryRights
     {
-        CreateChild = 1,
-        DeleteChild = 2,
-        ListChildren = 4,
-        Self = 8,
-        ReadProperty = 16,
         WriteProperty = 32,
-        DeleteTree = 64,
-        ListObject = 128,
         ExtendedRight = 256,
-        Delete = 65536,
-        ReadControl = 131072,
-        GenericExecute = 131076,
-        GenericWrite = 131112,
-        GenericRead = 131220,
-        WriteDacl = 262144,
-        WriteOwner = 524288,
         GenericAll = 983551,
-        Synchronize = 1048576,
-        AccessSystemSecurity = 16777216,
     }
 
     public sealed class ActiveDirectoryAccessRule : AccessRule
     {
         internal ActiveDirectoryAccessRule(IdentityReference identity, ActiveDirectoryRights rights, AccessControlType type,
-            Guid objectType, Guid inheritedObjectType, bool isInherited) : base(identity, isInherited, type)
+            Guid objectType) : base(identity, type)
         {
             ActiveDirectoryRights = rights;
             ObjectType = objectType;
-            InheritedObjectType = inheritedObjectType;
         }
 
         public ActiveDirectoryRights ActiveDirectoryRights { get; }
         public Guid ObjectType { get; }
-        public Guid InheritedObjectType { get; }
     }
 
     /// <summary>
@@ -251,7 +219,7 @@ namespace System.DirectoryServices
                 {
                     int mask = BitConverter.ToInt32(sd, position + 4);
                     int p = position + 8;
-                    Guid objectType = Guid.Empty, inheritedObjectType = Guid.Empty;
+                    Guid objectType = Guid.Empty;
                     if (type is 5 or 6)
                     {
                         int objectFlags = BitConverter.ToInt32(sd, p);
@@ -263,8 +231,7 @@ namespace System.DirectoryServices
                         }
                         if ((objectFlags & 2) != 0)
                         {
-                            inheritedObjectType = new Guid(sd.AsSpan(p, 16));
-                            p += 16;
+                            p += 16; // the inherited object type
                         }
                     }
                     var sid = new SecurityIdentifier(sd, p);
@@ -275,7 +242,7 @@ namespace System.DirectoryServices
                         names[sid.Value] = identity;
                     }
                     rules.Add(new ActiveDirectoryAccessRule(identity, (ActiveDirectoryRights)mask,
-                        type is 0 or 5 ? AccessControlType.Allow : AccessControlType.Deny, objectType, inheritedObjectType, inherited));
+                        type is 0 or 5 ? AccessControlType.Allow : AccessControlType.Deny, objectType));
                 }
                 position += size;
             }

@@ -44,7 +44,9 @@ class Handler(BaseHTTPRequestHandler):
         form = {k: v[0] for k, v in parse_qs(self.rfile.read(int(self.headers.get("Content-Length", 0))).decode()).items()}
         if not form.get("To") or not form.get("Body"):
             return self.reply(400, {"code": 21604, "message": "A 'To' phone number and a 'Body' are required.", "status": 400})
-        message = {"sid": "SM" + uuid.uuid4().hex, "account_sid": SID, "to": form["To"], "from": form.get("From"),
+        if not form.get("From"):
+            return self.reply(400, {"code": 21603, "message": "A 'From' phone number is required.", "status": 400})
+        message = {"sid": "SM" + uuid.uuid4().hex, "account_sid": SID, "to": form["To"], "from": form["From"],
                    "body": form["Body"], "status": "queued", "direction": "outbound-api"}
         with open(OUTBOX, "a") as outbox:
             outbox.write(json.dumps(message) + "\n")

@@ -216,10 +216,13 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
             ["LockoutDurationMin"] = "60", ["RateLimitPerIp"] = "5", ["RateLimitPerUser"] = "3",
         });
         var results = await Save("/Admin/TestSelfServiceReset", "/Admin/TestSelfServiceReset", new() { ["TestUsername"] = "auser" });
+        _app.Configure(s => { var ss = s.SelfServiceSettings; ss.ServiceAccountPassword = "Wrong-Passw0rd!"; s.SaveSelfServiceSettings(ss); });
+        var refused = await Save("/Admin/TestSelfServiceReset", "/Admin/TestSelfServiceReset", new() { ["TestUsername"] = "" });
 
         Assert.Contains("Saved!", saved);
         Assert.Contains("Test user found: Alice User", results);
         Assert.Contains("Service account has reset-password rights on this user.", results);
         Assert.Contains("Twilio not configured", results);
+        Assert.Contains("Service account connection failed: The user name or password is incorrect.", refused);
     }
 }

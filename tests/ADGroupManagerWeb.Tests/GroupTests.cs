@@ -86,6 +86,7 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
 
         Assert.Contains("new ej.grids.Grid", await client.GetStringAsync("/Group/List"));
         Assert.Contains("Sales", await client.GetStringAsync("/Group/ViewMembers?dn=" + Uri.EscapeDataString(Sales)));
+        Assert.Contains("Failed to access group", await client.GetStringAsync("/Group/ViewMembers?dn=" + Uri.EscapeDataString("CN=Nobody,OU=Groups," + AppFactory.Base)));
         Assert.Contains("const minChars = 1", await client.GetStringAsync("/Group/AddMembers?dn=" + Uri.EscapeDataString(Sales)));
         var multi = await client.PostAsync("/Group/AddMembersMulti", new FormUrlEncodedContent(new[]
         {
