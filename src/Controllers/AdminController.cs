@@ -756,14 +756,12 @@ logListItemsAll = _dBContext.AuditDataLogs
 		/// Body-bound variants for the grid's DataManager post. Every Group or Member field is
 		/// returned with its count, and the request's paging and sorting are not applied.
 		/// </summary>
-		[HttpPost]
 		public IActionResult GetGroupFields([FromBody] DataManagerRequest dm) {
 			var result = _dBContext.Fields.Where(x => x.FieldType == "Group").ToList();
 			var totalCount = result.Count;
 			return Json(new { result = result, count = totalCount });
 		}
 
-		[HttpPost]
 		public IActionResult GetMemberFields([FromBody] DataManagerRequest dm) {
 			var result = _dBContext.Fields.Where(x => x.FieldType == "Member").ToList();
 			var totalCount = result.Count;

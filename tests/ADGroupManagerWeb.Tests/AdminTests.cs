@@ -150,7 +150,7 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
         Assert.Contains("Sign in, please", await _app.Client().GetStringAsync("/User/Login"));
 
         await AppFactory.PostJson(client, "/Admin/Customization", "/Admin/InitializeGerman", new { });
-        Assert.Equal(ADGroupManagerWeb.Helpers.GermanTranslations.Translations["btn.save"], _app.Db(db => db.UITranslations.Single(t => t.Key == "btn.save").CustomText));
+        Assert.Contains(">Abmelden</a>", await client.GetStringAsync("/Admin/Customization"));
         await AppFactory.PostJson(client, "/Admin/Customization", "/Admin/ResetTranslations", new { });
         Assert.False(_app.Db(db => db.UITranslations.Any(t => t.CustomText != null)));
         Assert.Contains("Log in using your Active Directory user", await _app.Client().GetStringAsync("/User/Login"));
