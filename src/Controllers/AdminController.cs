@@ -1231,8 +1231,8 @@ logListItemsAll = _dBContext.AuditDataLogs
 
 				// Update request status
 				request.Status = dto.Status;
-				// Response fields are set before the directory change. A failed group add below is
-				// only logged, so the status is still saved even if the user was not added.
+				// Response fields are set before the directory change. A failed group add below
+				// returns an error before anything is saved, so the request keeps its status.
 				request.ResponseDate = DateTime.Now;
 				request.ResponseMessage = dto.ResponseMessage;
 
@@ -1252,7 +1252,7 @@ logListItemsAll = _dBContext.AuditDataLogs
 						using (var context = new PrincipalContext(ContextType.Domain, loginData.DomainName, loginData.UserName, loginData.Password))
 						{
 							// If either the group or the user is not found, nothing is added and
-							// no audit entry is written, yet the request stays approved.
+							// the approval is refused.
 							var group = GroupPrincipal.FindByIdentity(context, IdentityType.DistinguishedName, request.TargetGroupDN);
 							if (group != null)
 							{
@@ -1280,12 +1280,17 @@ logListItemsAll = _dBContext.AuditDataLogs
 										});
 									}
 								}
+								else return NotFound();
 							}
+							else return NotFound();
 						}
 					}
 					catch (Exception ex)
 					{
                         _logger.LogError(ex, "Error adding user to group on request approval");
+                        // A user who is already a member needs no add, so the approval stands.
+                        if (ex is not PrincipalExistsException)
+                            return StatusCode(500, "An error occurred while processing the access request");
                     }
 				}
 

@@ -117,8 +117,8 @@ namespace ADGroupManagerWeb.Controllers
                 .Where(r => (!string.IsNullOrEmpty(r.ManagerSIDValue) && r.ManagerSIDValue == loginData.UserSIDValue ||
                              r.ManagerUsername == loginData.UserSamAccountName ||
                              r.ManagerUsername.ToLower() == loginData.UserSamAccountName.ToLower() ||
-                             r.ManagerUsername.Contains("\\" + loginData.UserSamAccountName) ||
-                             r.ManagerUsername.Contains(loginData.UserSamAccountName + "\\")))
+                             r.ManagerUsername.EndsWith("\\" + loginData.UserSamAccountName) ||
+                             r.ManagerUsername.StartsWith(loginData.UserSamAccountName + "\\")))
                 .ToListAsync();
 
             // 2. Requests for groups where I am a member (Group Manager)
@@ -288,6 +288,12 @@ namespace ADGroupManagerWeb.Controllers
 
                 // 2. Perform AD operation
                 bool addedToGroup = await AddUserToGroupAsync(request.RequesterUsername, request.TargetGroupDN, loginData);
+                // A failed add leaves the request pending, unsaved and unannounced.
+                if (!addedToGroup)
+                {
+                    TempData["ErrorMessage"] = _uiTextService.GetText("access.error_generic");
+                    return RedirectToAction(nameof(Index));
+                }
 
                 // 3. Audit
                 if (addedToGroup && _settingsHelper.CommonSettings.IsLoggingEnabled)

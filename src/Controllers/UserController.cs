@@ -165,7 +165,7 @@ public class UserController : Controller
             var claims    = new List<Claim>
             {
                 new("UserID",                     Guid.NewGuid().ToString()),
-                new("UserID2",                    protector.Protect(loginData.DomainName)),
+                new("UserID2",                    protector.Protect(domainName)),
                 new("UserID3",                    protector.Protect(loginData.UserName)),
                 new("UserID4",                    protector.Protect(loginData.Password)),
                 new(ClaimTypes.WindowsAccountName, user.SamAccountName),

@@ -78,8 +78,8 @@ namespace ADGroupManagerWeb.ViewComponents
                     // Match by lowercase username (for case insensitivity)
                     r.ManagerUsername.ToLower() == loginData.UserSamAccountName.ToLower() ||
                     // Match by username with domain prefix
-                    r.ManagerUsername.Contains("\\" + loginData.UserSamAccountName) ||
-                    r.ManagerUsername.Contains(loginData.UserSamAccountName + "\\")
+                    r.ManagerUsername.EndsWith("\\" + loginData.UserSamAccountName) ||
+                    r.ManagerUsername.StartsWith(loginData.UserSamAccountName + "\\")
                 ) &&
                      r.Status == "Pending" &&
                      !r.IsRead)

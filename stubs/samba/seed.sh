@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Seed data of the Samba stand-in: users, managers (directly and through a group), nested groups, a
 # disabled user, a contact, a computer, an OU that the settings can exclude, personal mail and
-# phone attributes, and a WriteProperty-on-member rule for each group's manager.
+# phone attributes, and a WriteProperty-on-member rule for each group's manager (a deny rule on Archive).
 set -euo pipefail
 conf=$1; adminpass=$2
 base="DC=example,DC=test"
@@ -29,7 +29,7 @@ st user disable duser
 # Password changes can be repeated within a day and back to an earlier password.
 samba-tool domain passwordsettings set --min-pwd-age=0 --history-length=0 -s "$conf" >/dev/null
 
-for g in Sales Marketing "Marketing Managers" "ADGM Admins" "All Staff"; do
+for g in Sales Marketing "Marketing Managers" "ADGM Admins" "All Staff" Archive; do
     st group add "$g" --groupou=OU=Groups --description="$g group"
 done
 st group add "Sales Distribution" --groupou=OU=Groups --group-type=Distribution --description="Sales mailing list"
@@ -62,6 +62,11 @@ changetype: modify
 replace: managedBy
 managedBy: CN=Mary Manager,OU=Staff,$base
 
+dn: CN=Archive,OU=Groups,$base
+changetype: modify
+replace: managedBy
+managedBy: CN=Paula Password,OU=Staff,$base
+
 dn: CN=Alice User,OU=Staff,$base
 changetype: modify
 replace: otherMailbox
@@ -78,7 +83,8 @@ LDIF
 
 # Rights of the managers: a WriteProperty-on-member rule on Sales Distribution (the user) and on
 # Marketing (the managing group); WriteProperty on all properties of Sales, Alice User and Bob User
-# (mmanager), so that group and member fields can be edited.
+# (mmanager), so that group and member fields can be edited; a rule denying puser, the manager of
+# Archive, the write of its members.
 member=bf9679c0-0de6-11d0-a285-00aa003049e2
 objsid() { samba-tool "$1" show "$2" -s "$conf" --attributes=objectSid | sed -n 's/^objectSid: //p'; }
 grant() { st dsacl set --objectdn="$1,$base" --sddl="$2"; }
@@ -88,3 +94,4 @@ grant "CN=Marketing,OU=Groups" "(OA;;WP;$member;;$(objsid group "Marketing Manag
 grant "CN=Sales,OU=Groups" "(A;;WP;;;$mary)"
 grant "CN=Alice User,OU=Staff" "(A;;WP;;;$mary)"
 grant "CN=Bob User,OU=Staff" "(A;;WP;;;$mary)"
+grant "CN=Archive,OU=Groups" "(OD;;WP;$member;;$(objsid user puser))"

@@ -83,14 +83,29 @@ public class AccessRequestTests : IClassFixture<AccessRequestTests.Factory>
         {
             Assert.True((await Request(bob, Sales, "Sales")).IsSuccessStatusCode);
             Assert.True((await Request(bob, "CN=Sales Distribution,OU=Groups," + AppFactory.Base, "Sales Distribution")).IsSuccessStatusCode);
-            Assert.True((await Request(bob, "CN=Marketing,OU=Groups," + AppFactory.Base, "Marketing")).IsSuccessStatusCode);
+            Assert.True((await Request(bob, "CN=Marketing,OU=Groups," + AppFactory.Base, "Marketing group")).IsSuccessStatusCode);
             var ids = _app.Db(db => db.GroupAccessRequests.Where(r => r.RequesterUsername == "buser" && r.Status == "Pending")
                 .ToDictionary(r => r.TargetGroupName, r => r.ID));
+            // A request for another manager whose name begins with Mary's, and one of a requester who has left.
+            var gone = _app.Db(db =>
+            {
+                var sales = db.GroupAccessRequests.Find(ids["Sales"]);
+                var requests = new[] { ("EXAMPLE\\mmanager2", "", "auser"), ("mmanager", sales.ManagerSIDValue, "gone") }.Select(r => new GroupAccessRequest
+                {
+                    RequesterUsername = r.Item3, TargetGroupDN = Sales, TargetGroupName = "Sales", ManagerUsername = r.Item1,
+                    ManagerSIDValue = r.Item2, RequestMessage = "From " + r.Item3, Status = "Pending", RequestDate = DateTime.Now,
+                }).ToArray();
+                db.GroupAccessRequests.AddRange(requests);
+                db.SaveChanges();
+                return requests[1].ID;
+            });
             Assert.Contains(AppFactory.MailSubjects(), s => s.Contains("New access request: Sales"));
 
             var list = await mary.GetStringAsync("/Group/List");
-            Assert.Contains("id=\"pendingRequestsBadge\">2<", list);
-            Assert.Contains("Please add me to Sales", await mary.GetStringAsync("/ManageRequests/Index"));
+            Assert.Contains("id=\"pendingRequestsBadge\">3<", list);
+            var index = await mary.GetStringAsync("/ManageRequests/Index");
+            Assert.Contains("Please add me to Sales", index);
+            Assert.DoesNotContain("From auser", index);
 
             await AppFactory.PostForm(mary, "/ManageRequests/Index", "/ManageRequests/ApproveRequest",
                 new() { ["id"] = ids["Sales"].ToString(), ["responseMessage"] = "Welcome" });
@@ -98,6 +113,8 @@ public class AccessRequestTests : IClassFixture<AccessRequestTests.Factory>
                 new() { ["id"] = ids["Sales Distribution"].ToString(), ["responseMessage"] = "Not for you" });
             await AppFactory.PostForm(bob, "/ManageRequests/MyRequests", "/ManageRequests/CancelRequest",
                 new() { ["id"] = ids["Marketing"].ToString() });
+            var failed = await AppFactory.PostForm(mary, "/ManageRequests/Index", "/ManageRequests/ApproveRequest",
+                new() { ["id"] = gone.ToString(), ["responseMessage"] = "Welcome" });
 
             Assert.Contains(Bob, AppFactory.Directory(Sales, "member"));
             Assert.True(_app.Db(db => db.AuditDataLogs.Any(l => l.Type == "Approve Access Request" && l.GroupName == "Sales")));
@@ -106,6 +123,8 @@ public class AccessRequestTests : IClassFixture<AccessRequestTests.Factory>
             Assert.Contains("Approved", mine);
             Assert.Contains("Not for you", mine);
             Assert.Equal("Cancelled", _app.Db(db => db.GroupAccessRequests.Find(ids["Marketing"]).Status));
+            Assert.Contains("An error occurred while processing your request", await mary.GetStringAsync(failed.Headers.Location!.OriginalString));
+            Assert.Equal("Pending", _app.Db(db => db.GroupAccessRequests.Find(gone).Status));
         }
         finally
         {

@@ -173,21 +173,21 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
     public async Task AccessRequests_ListFilterDetailsAndDecide()
     {
         const string sales = "CN=Sales,OU=Groups," + AppFactory.Base, bob = "CN=Bob User,OU=Staff," + AppFactory.Base;
-        int Add(string status) => _app.Db(db =>
+        int Add(string status, string requester = "buser") => _app.Db(db =>
         {
-            var r = new GroupAccessRequest { RequesterUsername = "buser", RequesterDisplayName = "Bob User", TargetGroupDN = sales, TargetGroupName = "Sales", Status = status };
+            var r = new GroupAccessRequest { RequesterUsername = requester, RequesterDisplayName = "Bob User", TargetGroupDN = sales, TargetGroupName = "Sales", Status = status };
             db.GroupAccessRequests.Add(r);
             db.SaveChanges();
             return r.ID;
         });
-        int approve = Add("Pending"), deny = Add("Pending"), cancel = Add("Pending"), delete = Add("Denied");
+        int approve = Add("Pending"), deny = Add("Pending"), cancel = Add("Pending"), delete = Add("Denied"), gone = Add("Pending", "gone");
         var client = await Admin();
         try
         {
             var pending = await client.GetFromJsonAsync<JsonElement>("/api/Admin/GetAccessRequests?$filter=(tolower(status) eq 'pending')&$top=50");
             var found = await client.GetFromJsonAsync<JsonElement>("/api/Admin/GetAccessRequests?$filter=contains(tolower(requesterDisplayName),'bob')&$top=50");
             var details = await client.GetFromJsonAsync<JsonElement>($"/api/Admin/GetAccessRequestDetails/{approve}");
-            Assert.Equal(4, found.GetProperty("count").GetInt32());
+            Assert.Equal(5, found.GetProperty("count").GetInt32());
             Assert.All(pending.GetProperty("result").EnumerateArray(), r => Assert.Equal("Pending", r.GetProperty("status").GetString()));
             Assert.Equal("Bob User", details.GetProperty("requesterDisplayName").GetString());
 
@@ -195,10 +195,11 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
             Assert.True((await AppFactory.PostJson(client, "/Admin/AccessRequests", "/Admin/ProcessAccessRequest", new { id = deny, status = "Denied", responseMessage = "no" })).IsSuccessStatusCode);
             Assert.True((await AppFactory.PostJson(client, "/Admin/AccessRequests", "/Admin/CancelAccessRequest", new { id = cancel })).IsSuccessStatusCode);
             Assert.True((await AppFactory.PostJson(client, "/Admin/AccessRequests", "/Admin/DeleteAccessRequest", new { id = delete })).IsSuccessStatusCode);
+            Assert.False((await AppFactory.PostJson(client, "/Admin/AccessRequests", "/Admin/ProcessAccessRequest", new { id = gone, status = "Approved", responseMessage = "ok" })).IsSuccessStatusCode);
 
             Assert.Contains(bob, AppFactory.Directory(sales, "member"));
-            Assert.Equal(new[] { "Approved", "Denied", "Cancelled", "Deleted" },
-                new[] { approve, deny, cancel, delete }.Select(id => _app.Db(db => db.GroupAccessRequests.Find(id).Status)));
+            Assert.Equal(new[] { "Approved", "Denied", "Cancelled", "Deleted", "Pending" },
+                new[] { approve, deny, cancel, delete, gone }.Select(id => _app.Db(db => db.GroupAccessRequests.Find(id).Status)));
         }
         finally
         {

@@ -213,7 +213,7 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
     }
 
     [Fact]
-    public async Task Add_IsRefusedWithoutTheRight_AndTimeLimitEndsInTheServersRefusal()
+    public async Task Add_IsRefusedWithoutTheRightOrWithADenyingRule_AndTimeLimitEndsInTheServersRefusal()
     {
         _app.Configure(s => { var c = s.CommonSettings; c.CheckPermsToWriteMembers = c.EnableTimeLimitedMembership = true; s.SaveCommonSettings(c); });
         var greg = await SignedIn("gmanager");
@@ -222,10 +222,12 @@ public class GroupTests : IClassFixture<GroupTests.Factory>
         try
         {
             var refused = await Add(greg, Sales, Bob);
+            var denied = await Add(await SignedIn("puser"), "CN=Archive,OU=Groups," + AppFactory.Base, Bob);
             var timed = await Post(mary, "/api/Members/AddNewGroupMembers?ttlMinutes=5", Sales, "newMembersSIDs", Bob);
 
             Assert.True(refused.GetProperty("completeFail").GetBoolean());
             Assert.Contains("Access denied", refused.GetProperty("errorMessage").GetString());
+            Assert.Contains("Access denied", denied.GetProperty("errorMessage").GetString());
             Assert.True(timed.GetProperty("completeFail").GetBoolean());
             Assert.Contains("time limit", timed.GetProperty("errorMessage").GetString());
             Assert.DoesNotContain(Bob, AppFactory.Directory(Sales, "member"));

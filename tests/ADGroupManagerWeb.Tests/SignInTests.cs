@@ -44,6 +44,16 @@ public class SignInTests : IClassFixture<SignInTests.Factory>
     }
 
     [Fact]
+    public async Task SignIn_ToAnotherDomainThanTheDefault_WorksInThatDomain()
+    {
+        _app.Configure(s => { var c = s.CommonSettings; c.DefaultDomainName = "adgm-nowhere.invalid"; s.SaveCommonSettings(c); });
+        var client = _app.Client();
+        await AppFactory.SignIn(client, "mmanager");
+
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await client.GetAsync("/api/Manager")).StatusCode);
+    }
+
+    [Fact]
     public async Task Logout_ReturnsToLoginWithTheMessage()
     {
         var client = _app.Client(followRedirects: true);

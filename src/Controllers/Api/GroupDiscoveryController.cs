@@ -348,6 +348,10 @@ namespace ADGroupManagerWeb.Controllers.Api
                 _logger.LogDebug($"Requester info: Username={requesterUsername}, DisplayName={requesterDisplayName}");
                 _logger.LogDebug($"Retrieved requester email: {requesterEmail.Email}");
 
+                // The name shown to the manager is the group's own, read from the directory.
+                using (var groupEntry = GetDirectoryEntry(loginData, "LDAP://" + loginData.DomainName + "/" + groupDN.Replace("/", "\\/")))
+                    groupName = Convert.ToString(groupEntry.Properties["cn"].Value);
+
                 // Get manager information
                 _logger.LogDebug($"Getting manager info for group: {groupDN}");
                 var managerInfo = await GetGroupManagerInfoAsync(loginData, groupDN);

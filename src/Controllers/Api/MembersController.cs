@@ -756,13 +756,15 @@ namespace ADGroupManagerWeb.Controllers.Api
                         {
                             _logger.LogDebug("CheckUserPermission rule found, check if includes 'writeMembers' permission. ActiveDirectoryRights = " +
                                              rule.ActiveDirectoryRights + "; ObjectType = " + rule.ObjectType);
-                            // Allow and deny rules are not told apart here. Any rule with
-                            // WriteProperty for the managedBy account on member or on all
-                            // properties grants access.
+                            // Rules are read in the ACL's order. The first rule with WriteProperty
+                            // for the managedBy account on member or on all properties decides:
+                            // an allow rule grants access, a deny rule refuses it.
                             if ((rule.ActiveDirectoryRights & ActiveDirectoryRights.WriteProperty) != 0)
                             {
                                 if (rule.ObjectType == AttributeGUID || rule.ObjectType == AttributeGUID2)
                                 {
+                                    if (rule.AccessControlType == AccessControlType.Deny)
+                                        return false;
                                     _logger.LogDebug("CheckUserPermission This user has permissions to write group members.");
                                     return true;
                                 }
@@ -1101,8 +1103,12 @@ namespace ADGroupManagerWeb.Controllers.Api
                                     _logger.LogInformation("Removing " + memberPrincipal.Name + " from " + g.Name);
                                     // Removals are only staged here and written by the Save below.
                                     // Each one is counted and audited before that write takes
-                                    // place.
-                                    g.Members.Remove(memberPrincipal);
+                                    // place; a principal that is not a member counts as failed.
+                                    if (!g.Members.Remove(memberPrincipal))
+                                    {
+                                        membersFailed++;
+                                        continue;
+                                    }
 
                                     if (_settingsHelper.CommonSettings.IsLoggingEnabled)
                                     {
