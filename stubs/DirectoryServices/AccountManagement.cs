@@ -422,7 +422,10 @@ public abstract class Principal : IDisposable
     }
 }
 
-public class PrincipalSearchResult<T> : IEnumerable<T>
+/// <summary>
+/// The results, read in full when the search ran; there is no open search to release on Dispose.
+/// </summary>
+public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
 {
     private readonly List<T> _items;
 
@@ -431,6 +434,10 @@ public class PrincipalSearchResult<T> : IEnumerable<T>
     public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    public void Dispose()
+    {
+    }
 }
 
 public class UserPrincipal : Principal

@@ -73,6 +73,9 @@ public class SelfServiceTests : IClassFixture<SelfServiceTests.Factory>
         var paula = await SignedIn("puser");
         Task<HttpResponseMessage> Change(string current, string next) => AppFactory.PostForm(paula, "/SelfService/Password/Change", "/SelfService/Password/Change",
             new() { ["CurrentPassword"] = current, ["NewPassword"] = next, ["ConfirmPassword"] = next });
+        // The app runs under an identity that has no directory account, so the change binds as Paula.
+        var identity = Environment.GetEnvironmentVariable("ADGM_LDAP_USER");
+        Environment.SetEnvironmentVariable("ADGM_LDAP_USER", null);
         try
         {
             var wrong = await (await Change("Wrong-Passw0rd!", "N3w-Passw0rd!2024")).Content.ReadAsStringAsync();
@@ -87,6 +90,7 @@ public class SelfServiceTests : IClassFixture<SelfServiceTests.Factory>
         }
         finally
         {
+            Environment.SetEnvironmentVariable("ADGM_LDAP_USER", identity);
             using var entry = new System.DirectoryServices.DirectoryEntry("LDAP://" + Paula);
             entry.Properties["unicodePwd"].Value = System.Text.Encoding.Unicode.GetBytes("\"" + AppFactory.SeedPassword + "\"");
             entry.CommitChanges();

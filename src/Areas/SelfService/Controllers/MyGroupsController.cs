@@ -111,11 +111,11 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                 // The context is disposed even when returning early from inside the block.
                 using (var context = GetPrincipalContext(loginData))
                 {
-                    var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, loginData.UserSamAccountName);
+                    using var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, loginData.UserSamAccountName);
                     if (userPrincipal != null)
                     {
                         // Lists the groups the user belongs to.
-                        var groups = userPrincipal.GetGroups();
+                        using var groups = userPrincipal.GetGroups();
 
                         foreach (var group in groups)
                         {
@@ -173,6 +173,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                                     DistinguishedName = group.DistinguishedName
                                 });
                             }
+                            group.Dispose();
                         }
 
                         // Sort groups by name

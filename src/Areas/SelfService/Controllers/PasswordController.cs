@@ -176,10 +176,9 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
 
             try
             {
-                // This context is built without loginData's credentials and ignores
-                // UseCurrentUserAuth, unlike GetPrincipalContext, which is used for the policy
-                // display.
-                using var context = new PrincipalContext(ContextType.Domain, loginData.DomainName);
+                // The same context as the policy display: loginData's credentials unless
+                // UseCurrentUserAuth is set.
+                using var context = GetPrincipalContext(loginData);
                 var user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, loginData.UserSamAccountName);
 
                 if (user == null)
@@ -251,7 +250,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                     {
                         _logger.LogDebug("User has Fine-Grained Password Policy: " + fgppDN);
                         
-                        using (var fgppEntry = new DirectoryEntry("LDAP://" + fgppDN))
+                        using (var fgppEntry = new DirectoryEntry("LDAP://" + loginData.DomainName + "/" + fgppDN))
                         {
                             if (!loginData.UseCurrentUserAuth)
                             {

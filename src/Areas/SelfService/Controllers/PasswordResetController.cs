@@ -364,7 +364,16 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             var connection = new LdapConnection(identifier, credential, AuthType.Negotiate);
             connection.SessionOptions.ProtocolVersion = 3;
             connection.SessionOptions.SecureSocketLayer = true;
-            connection.Bind();
+            try
+            {
+                connection.Bind();
+            }
+            catch
+            {
+                // A connection whose bind failed is released before the error goes on.
+                connection.Dispose();
+                throw;
+            }
             return connection;
         }
 
@@ -377,7 +386,16 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
             connection.SessionOptions.ProtocolVersion = 3;
             connection.SessionOptions.Sealing = true;
             connection.SessionOptions.Signing = true;
-            connection.Bind();
+            try
+            {
+                connection.Bind();
+            }
+            catch
+            {
+                // A connection whose bind failed is released before the error goes on.
+                connection.Dispose();
+                throw;
+            }
             return connection;
         }
 

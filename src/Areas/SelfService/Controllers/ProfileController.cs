@@ -121,7 +121,7 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
                 using (var context = GetPrincipalContext(currentLoginData))
                 {
                     // Found by sAMAccountName only, unlike the reset flow, which also tries UPN.
-                    var userPrincipal = UserPrincipalEx.FindByIdentity(context, IdentityType.SamAccountName, currentLoginData.UserSamAccountName);
+                    using var userPrincipal = UserPrincipalEx.FindByIdentity(context, IdentityType.SamAccountName, currentLoginData.UserSamAccountName);
                     if (userPrincipal != null)
                     {
                         // Keys are display labels in insertion order; attributes the user lacks
