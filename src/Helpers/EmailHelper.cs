@@ -116,15 +116,15 @@ namespace ADGroupManagerWeb.Helpers
         /// <returns>Email content with placeholders replaced</returns>
         public string GenerateEmailContent(string template, Dictionary<string, string> placeholders)
         {
-            // Each {Key} is replaced by its value. The regex then deletes every remaining {...},
-            // including any braces inside the substituted values. For example, "{ObjectName} by
-            // {X}" with ObjectName = "Sales" becomes "Sales by ".
+            // Each {Key} is replaced by its value. The regex then deletes every remaining {Word},
+            // including one inside the substituted values; other braces, such as style rules, stay.
+            // For example, "{ObjectName} by {X}" with ObjectName = "Sales" becomes "Sales by ".
             foreach (var placeholder in placeholders)
             {
                 template = template.Replace("{" + placeholder.Key + "}", placeholder.Value);
             }
             // Remove any unmatched placeholders using regex
-            template = System.Text.RegularExpressions.Regex.Replace(template, @"\{[^}]+\}", string.Empty);
+            template = System.Text.RegularExpressions.Regex.Replace(template, @"\{\w+\}", string.Empty);
             return template;
         }
 
@@ -217,7 +217,7 @@ namespace ADGroupManagerWeb.Helpers
                     return false;
                 }
 
-                var message = new MailMessage
+                using var message = new MailMessage
                 {
                     From = new MailAddress(fromEmail), // Use the FromEmail setting here
                     Subject = subject,

@@ -19,10 +19,14 @@ namespace ADGroupManagerWeb.Migrations
         }
 
         /// <summary>
-        /// Left empty, so rolling back keeps the managedBy row in Fields.
+        /// Removes the managedBy group field row again.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.DeleteData(
+                table: "Fields",
+                keyColumns: new[] { "Name", "FieldType" },
+                keyValues: new object[] { "managedBy", "Group" });
         }
     }
 }

@@ -252,7 +252,7 @@ public class ManagerData
                             {
                                 searcher.SearchRoot = rootEntry;
                             }
-                            searcher.Filter = "(distinguishedName=" + currentGroup.Replace("/", "\\/") + ")";
+                            searcher.Filter = "(distinguishedName=" + ADHelper.FixLdapSpecialChars(currentGroup) + ")";
                             searcher.PropertiesToLoad.Add("memberOf");
                             SearchResult sr = searcher.FindOne();
                             if (sr != null)

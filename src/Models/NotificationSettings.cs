@@ -96,11 +96,11 @@ public class NotificationSettings : IValidatableObject
     public string? Frequency { get; set; }
 
     [Display(Name = "Email To")]
-    [EmailAddress(ErrorMessage = "Please enter a valid email address.")]
+    [DataType(DataType.MultilineText)]
     public string? EmailTo { get; set; }
 
     [Display(Name = "Email CC")]
-    [EmailAddress(ErrorMessage = "Please enter a valid email address.")]
+    [DataType(DataType.MultilineText)]
     public string? EmailCC { get; set; }
 
     /// <summary>

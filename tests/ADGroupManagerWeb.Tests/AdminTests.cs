@@ -113,7 +113,7 @@ public class AdminTests : IClassFixture<AdminTests.Factory>
         var fields = new Dictionary<string, string>
         {
             ["SMTPServer"] = "127.0.0.1", ["SMTPPort"] = "2525", ["FromEmail"] = "adgm@example.test", ["Frequency"] = "Weekly",
-            ["EmailSubjectTemplate"] = "{NotificationType} {ObjectName} {ModifiedBy}", ["EmailTo"] = "reports@example.test",
+            ["EmailSubjectTemplate"] = "{NotificationType} {ObjectName} {ModifiedBy}", ["EmailTo"] = "reports@example.test\r\nboss@example.test",
             ["EmailBodyTemplate"] = "no placeholders", ["EnableScheduledReports"] = "true",
         };
         var invalid = await Save("/Admin/Notifications", "/Admin/SaveNotificationChanges", fields);
