@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Seed data of the Samba stand-in: users, managers (directly and through a group), nested groups, a
 # disabled user, a contact, a computer, an OU that the settings can exclude, personal mail and
-# phone attributes, and a WriteProperty-on-member rule for each group's manager (a deny rule on Archive).
+# phone attributes, and a WriteProperty-on-member rule for each group's manager (on Archive, a
+# rule denying it).
 set -euo pipefail
 conf=$1; adminpass=$2
 base="DC=example,DC=test"

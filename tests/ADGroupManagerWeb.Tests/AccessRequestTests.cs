@@ -89,15 +89,15 @@ public class AccessRequestTests : IClassFixture<AccessRequestTests.Factory>
             // A request for another manager whose name begins with Mary's, and one of a requester who has left.
             var gone = _app.Db(db =>
             {
-                var sales = db.GroupAccessRequests.Find(ids["Sales"]);
-                var requests = new[] { ("EXAMPLE\\mmanager2", "", "auser"), ("mmanager", sales.ManagerSIDValue, "gone") }.Select(r => new GroupAccessRequest
+                GroupAccessRequest Pending(string requester, string manager, string managerSid) => new()
                 {
-                    RequesterUsername = r.Item3, TargetGroupDN = Sales, TargetGroupName = "Sales", ManagerUsername = r.Item1,
-                    ManagerSIDValue = r.Item2, RequestMessage = "From " + r.Item3, Status = "Pending", RequestDate = DateTime.Now,
-                }).ToArray();
-                db.GroupAccessRequests.AddRange(requests);
+                    RequesterUsername = requester, TargetGroupDN = Sales, TargetGroupName = "Sales", ManagerUsername = manager,
+                    ManagerSIDValue = managerSid, RequestMessage = "From " + requester, Status = "Pending", RequestDate = DateTime.Now,
+                };
+                var left = Pending("gone", "mmanager", db.GroupAccessRequests.Find(ids["Sales"]).ManagerSIDValue);
+                db.GroupAccessRequests.AddRange(Pending("auser", "EXAMPLE\\mmanager2", ""), left);
                 db.SaveChanges();
-                return requests[1].ID;
+                return left.ID;
             });
             Assert.Contains(AppFactory.MailSubjects(), s => s.Contains("New access request: Sales"));
 
