@@ -114,9 +114,9 @@ namespace ADGroupManagerWeb.Controllers
 			if (!string.IsNullOrEmpty(searchfield))
 			{
 				// The search text is taken as whatever sits between the first and second single
-				// quote of the grid's $filter. A filter with no quote gives a one-element array
-				// and indexing [1] throws. A term containing a quote is cut short at that quote.
-				var searchfieldTemp = searchfield.Split(new string[] { "'" }, StringSplitOptions.None)[1];
+				// quote of the grid's $filter. A filter with no quote searches for the empty text,
+				// which matches every row. A term containing a quote is cut short at that quote.
+				var searchfieldTemp = searchfield.Split(new string[] { "'" }, StringSplitOptions.None).ElementAtOrDefault(1) ?? "";
 				// Each sort key the grid sends maps to a fixed column here. An $orderby value not
 				// listed falls through to default and leaves the list empty, so the grid shows no
 				// rows rather than an error.
@@ -413,8 +413,8 @@ logListItemsAll = _dBContext.AuditDataLogs
 
             if (!string.IsNullOrEmpty(searchfield)) {
                 // Same quote-split extraction as the audit log search: a $filter without a quoted
-                // value throws here.
-                var searchText = searchfield.Split(new string[] { "'" }, StringSplitOptions.None)[1];
+                // value searches for the empty text.
+                var searchText = searchfield.Split(new string[] { "'" }, StringSplitOptions.None).ElementAtOrDefault(1) ?? "";
                 // These columns may be null for self-service entries, so each is null-checked
                 // before Contains.
                 query = query.Where(x =>
@@ -967,8 +967,7 @@ logListItemsAll = _dBContext.AuditDataLogs
 				catch (Exception ex)
 				{
 					_logger.LogError(ex, "Failed to save translations");
-					// This error is lost by the redirect that follows. Only the log keeps it.
-					ModelState.AddModelError("", "Failed to save translations: " + ex.Message);
+					TempData["Message"] = "Failed to save translations: " + ex.Message;
 				}
 			}
 

@@ -274,11 +274,16 @@ namespace ADGroupManagerWeb.Controllers
                 // Verify explicit permission
                 var canManage = await CanManageRequestAsync(request, loginData);
 
-                // Decisions do not check the current status, so a request that has already been
-                // approved, denied or cancelled can be decided again.
                 if (!canManage)
                 {
                     return Unauthorized();
+                }
+
+                // Only a pending request can be decided; an approved, denied or cancelled one stays.
+                if (request.Status != "Pending")
+                {
+                    TempData["ErrorMessage"] = _uiTextService.GetText("access.error_generic");
+                    return RedirectToAction(nameof(Index));
                 }
 
                 // 1. Update status
@@ -347,6 +352,12 @@ namespace ADGroupManagerWeb.Controllers
                 if (!canManage)
                 {
                     return Unauthorized();
+                }
+
+                if (request.Status != "Pending")
+                {
+                    TempData["ErrorMessage"] = _uiTextService.GetText("access.error_generic");
+                    return RedirectToAction(nameof(Index));
                 }
 
                 request.Status = "Denied";
@@ -440,7 +451,7 @@ namespace ADGroupManagerWeb.Controllers
                     loginData.UseCurrentUserAuth ? null : loginData.UserName,
                     loginData.UseCurrentUserAuth ? null : loginData.Password))
                 {
-                    var group = System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(context,
+                    using var group = System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(context,
                         System.DirectoryServices.AccountManagement.IdentityType.DistinguishedName, groupDn);
                     if (group == null)
                     {
@@ -448,7 +459,7 @@ namespace ADGroupManagerWeb.Controllers
                         return false;
                     }
 
-                    var user = System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(context,
+                    using var user = System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(context,
                         System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, username);
                     if (user == null)
                     {
@@ -456,7 +467,7 @@ namespace ADGroupManagerWeb.Controllers
                         return false;
                     }
 
-                    // Adding a user who is already a member is skipped, so approving twice still
+                    // Adding a user who is already a member is skipped, so the approval still
                     // returns true without a second Save.
                     if (!group.Members.Contains(user))
                     {

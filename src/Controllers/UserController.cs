@@ -126,11 +126,12 @@ public class UserController : Controller
         try
         {
             using var ctx  = new PrincipalContext(ContextType.Domain, domainName, loginData.UserName, loginData.Password);
-            var       user = UserPrincipal.FindByIdentity(ctx, loginData.UserName);
+            using var user = UserPrincipal.FindByIdentity(ctx, loginData.UserName);
 
             if (user is null || !user.Enabled.GetValueOrDefault())
             {
                 ModelState.AddModelError(string.Empty, _uiTextService.GetText("login.msg_invalid_credentials"));
+                SetTrialInfo();
                 return View("Login", loginData);
             }
 
@@ -151,6 +152,7 @@ public class UserController : Controller
                     {
                         _logger.LogWarning("User " + user.SamAccountName + " not in allowed OU. Access denied.");
                         ModelState.AddModelError(string.Empty, _uiTextService.GetText("login.msg_access_denied"));
+                        SetTrialInfo();
                         return View("Login", loginData);
                     }
                 }
@@ -284,9 +286,8 @@ public class UserController : Controller
         {
             var settings = _settingsHelper.CommonSettings;
             var domainName     = settings.DefaultDomainName;
-            result.DomainName  = string.IsNullOrEmpty(domainName)
-                ? new PrincipalContext(ContextType.Domain).ConnectedServer
-                : domainName;
+            using var context  = string.IsNullOrEmpty(domainName) ? new PrincipalContext(ContextType.Domain) : null;
+            result.DomainName  = context is null ? domainName : context.ConnectedServer;
             result.CanEditDomainName = _settingsHelper.CommonSettings.CanUserChangeDomainName;
         }
         catch (Exception ex)

@@ -91,13 +91,18 @@ namespace System.Security.Principal
     /// <summary>
     /// The account the process runs as; on Windows the machine's sign-in gives it.
     /// </summary>
-    public class WindowsIdentity : ClaimsIdentity
+    public class WindowsIdentity : ClaimsIdentity, IDisposable
     {
         private WindowsIdentity(string name) : base(new[] { new Claim(ClaimTypes.Name, name) }, "Negotiate")
         {
         }
 
         public static WindowsIdentity GetCurrent() => new(Environment.UserName);
+
+        /// <summary>Holds no token here, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>

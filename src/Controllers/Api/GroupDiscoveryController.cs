@@ -562,6 +562,7 @@ namespace ADGroupManagerWeb.Controllers.Api
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"Failed to get manager info for group {groupDN}");
+                throw;
             }
 
             return managerInfo;

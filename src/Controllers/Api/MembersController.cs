@@ -49,7 +49,7 @@ namespace ADGroupManagerWeb.Controllers.Api
             }
             else
             {
-                var currentIdentity = WindowsIdentity.GetCurrent();
+                using var currentIdentity = WindowsIdentity.GetCurrent();
                 _logger.LogDebug("Using current user's credentials for PrincipalContext: {CurrentUser}", currentIdentity.Name);
                 return new PrincipalContext(ContextType.Domain);
             }
@@ -1083,11 +1083,9 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                     if (g != null)
                     {
-                        // On denial this returns the add-style response shape with MembersAdded,
-                        // not MembersRemoved.
                         if (_settingsHelper.CommonSettings.CheckPermsToWriteMembers &&
                             !CheckUserPermission(cleanGroupDn, loginData, ctx))
-                            return Ok(new { MembersAdded = 0, MembersFailed = false, CompleteFail = true, ErrorMessage = _uiTextService.GetText("msg.access_denied_write_members") });
+                            return Ok(new { MembersRemoved = 0, MembersFailed = 0, CompleteFail = true, ErrorMessage = _uiTextService.GetText("msg.access_denied_write_members") });
 
                         foreach (string memberGuid in removeMembersSIDs)
                         {
@@ -1371,7 +1369,8 @@ namespace ADGroupManagerWeb.Controllers.Api
                                     {
                                         try
                                         {
-                                            Member m = CreateMemberObject(sr.GetDirectoryEntry(), dcCollection);
+                                            using var entry = sr.GetDirectoryEntry();
+                                            Member m = CreateMemberObject(entry, dcCollection);
                                             if (m != null)
                                                 members.Add(m);
                                         }
