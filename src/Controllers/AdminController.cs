@@ -116,7 +116,7 @@ namespace ADGroupManagerWeb.Controllers
 				// The search text is taken as whatever sits between the first and second single
 				// quote of the grid's $filter. A filter with no quote searches for the empty text,
 				// which matches every row. A term containing a quote is cut short at that quote.
-				var searchfieldTemp = searchfield.Split(new string[] { "'" }, StringSplitOptions.None).ElementAtOrDefault(1) ?? "";
+				var searchText = searchfield.Split(new string[] { "'" }, StringSplitOptions.None).ElementAtOrDefault(1) ?? "";
 				// Each sort key the grid sends maps to a fixed column here. An $orderby value not
 				// listed falls through to default and leaves the list empty, so the grid shows no
 				// rows rather than an error.
@@ -124,56 +124,56 @@ namespace ADGroupManagerWeb.Controllers
 				{
 					case "id":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderBy(x => x.ID)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "id desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderByDescending(x => x.ID)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "type":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderBy(x => x.Type)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "type desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderByDescending(x => x.Type)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "managerName":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderBy(x => x.ManagerName)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "managerName desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderByDescending(x => x.ManagerName)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "managerUsername":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderBy(x => x.ManagerUsername)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "managerUsername desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderByDescending(x => x.ManagerUsername)
 																	.Take(maxnumberofitems)
 																	.ToList();
@@ -182,70 +182,70 @@ logListItemsAll = _dBContext.AuditDataLogs
 					// grow with time, so ascending ticks give oldest first.
 					case "dateTimeCalc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderBy(x => x.DateInt)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "dateTimeCalc desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderByDescending(x => x.DateInt)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "targetName":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderBy(x => x.TargetName)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "targetName desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderByDescending(x => x.TargetName)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "targetUsername":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderBy(x => x.TargetUsername)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "targetUsername desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 																	.OrderByDescending(x => x.TargetUsername)
 																	.Take(maxnumberofitems)
 																	.ToList();
 						break;
 					case "groupName":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderBy(x => x.GroupName)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "groupName desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderByDescending(x => x.GroupName)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "details":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderBy(x => x.Details)
 											.Take(maxnumberofitems)
 											.ToList();
 						break;
 					case "details desc":
 logListItemsAll = _dBContext.AuditDataLogs
-.Where(x => x.ManagerName.Contains(searchfieldTemp) || x.ManagerUsername.Contains(searchfieldTemp) || x.Type.Contains(searchfieldTemp) || x.TargetName.Contains(searchfieldTemp) || x.TargetUsername.Contains(searchfieldTemp) || x.GroupName.Contains(searchfieldTemp) || x.Details.Contains(searchfieldTemp))
+.Where(x => x.ManagerName.Contains(searchText) || x.ManagerUsername.Contains(searchText) || x.Type.Contains(searchText) || x.TargetName.Contains(searchText) || x.TargetUsername.Contains(searchText) || x.GroupName.Contains(searchText) || x.Details.Contains(searchText))
 											.OrderByDescending(x => x.Details)
 											.Take(maxnumberofitems)
 											.ToList();

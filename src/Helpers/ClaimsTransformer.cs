@@ -35,10 +35,10 @@ public class ClaimsTransformer : IClaimsTransformation
         {
             var roleClaimList = new List<Claim>();
             var isAdministrator = false;
-            var allowAnonymous = _configuration["Authentication"];
+            var authMethod = _configuration["Authentication"];
             // Only the value "windows", in any case, switches group checks to WindowsPrincipal;
             // any other value uses group SID claims instead.
-            var isWindowsAuth = allowAnonymous?.ToLower() == "windows";
+            var isWindowsAuth = authMethod?.ToLower() == "windows";
 
             var userIdentity = principal.Identity;
             var windowsIdentity = userIdentity as WindowsIdentity;

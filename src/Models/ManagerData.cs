@@ -80,12 +80,12 @@ public class ManagerData
 
                     // LDAP filters match binary attributes by escaped bytes, so the SID is written
                     // as one "\xx" pair per byte.
-                    byte[] test = new byte[SID!.BinaryLength];
-                    SID.GetBinaryForm(test, 0);
+                    byte[] sidBytes = new byte[SID!.BinaryLength];
+                    SID.GetBinaryForm(sidBytes, 0);
                     StringBuilder sb = new StringBuilder();
-                    for (int i = 0; i < test.Length; i++)
+                    for (int i = 0; i < sidBytes.Length; i++)
                     {
-                        sb.AppendFormat("\\{0:x2}", test[i]);
+                        sb.AppendFormat("\\{0:x2}", sidBytes[i]);
                     }
 
                     // Matching sidHistory as well finds an account whose SID came from a
@@ -157,19 +157,19 @@ public class ManagerData
     {
         try
         {
-            StringBuilder x = new StringBuilder();
+            StringBuilder groupSid = new StringBuilder();
             // Keeps every byte of the user's SID except the last four (the RID), building the
             // domain part of the SID.
             for (uint i = 0; i < objectSid.Length - 4; i++)
             {
-                x.AppendFormat("\\{0:x2}", objectSid[i]);
+                groupSid.AppendFormat("\\{0:x2}", objectSid[i]);
             }
 
             // Appends primaryGroupID as four little-endian bytes, giving the group's SID; for
             // example 513 (0x201) becomes \01\02\00\00.
             for (uint k = 0; k < 4; k++)
             {
-                x.AppendFormat("\\{0:x2}", (primaryGroupID & 0xFF));
+                groupSid.AppendFormat("\\{0:x2}", (primaryGroupID & 0xFF));
                 primaryGroupID >>= 8;
             }
             // With no aDomainEntry the searcher uses its default root.
@@ -178,7 +178,7 @@ public class ManagerData
             {
                 searcher.SearchRoot = aDomainEntry;
             }
-            searcher.Filter = "(&(objectCategory=Group)(objectSID=" + x.ToString() + "))";
+            searcher.Filter = "(&(objectCategory=Group)(objectSID=" + groupSid.ToString() + "))";
             searcher.PropertiesToLoad.Add("distinguishedName");
 
             // FindOne returns null when no group matches; the resulting exception is wrapped and

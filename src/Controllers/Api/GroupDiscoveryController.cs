@@ -339,14 +339,14 @@ namespace ADGroupManagerWeb.Controllers.Api
                 var requesterDisplayName = User.Identity.Name;
                 
                 // Email ve DisplayName bilgilerini al
-                var requesterEmail = await GetUserEmailAsync(loginData, requesterUsername);
-                if (!string.IsNullOrEmpty(requesterEmail.DisplayName))
+                var requesterInfo = await GetUserEmailAsync(loginData, requesterUsername);
+                if (!string.IsNullOrEmpty(requesterInfo.DisplayName))
                 {
-                    requesterDisplayName = requesterEmail.DisplayName;
+                    requesterDisplayName = requesterInfo.DisplayName;
                 }
 
                 _logger.LogDebug($"Requester info: Username={requesterUsername}, DisplayName={requesterDisplayName}");
-                _logger.LogDebug($"Retrieved requester email: {requesterEmail.Email}");
+                _logger.LogDebug($"Retrieved requester email: {requesterInfo.Email}");
 
                 // The name shown to the manager is the group's own, read from the directory.
                 using (var groupEntry = GetDirectoryEntry(loginData, "LDAP://" + loginData.DomainName + "/" + groupDN.Replace("/", "\\/")))
@@ -364,7 +364,7 @@ namespace ADGroupManagerWeb.Controllers.Api
                 {
                     RequesterUsername = requesterUsername,
                     RequesterDisplayName = requesterDisplayName,
-                    RequesterEmail = requesterEmail.Email,
+                    RequesterEmail = requesterInfo.Email,
                     TargetGroupDN = groupDN,
                     TargetGroupName = groupName,
                     ManagerUsername = managerInfo.Username,
@@ -459,12 +459,12 @@ namespace ADGroupManagerWeb.Controllers.Api
                 userSearcher.PropertiesToLoad.Add("mail");
                 userSearcher.PropertiesToLoad.Add("displayName");
                 
-                var result2 = userSearcher.FindOne();
-                if (result2 != null && result2.Properties.Contains("mail"))
+                var userResult = userSearcher.FindOne();
+                if (userResult != null && userResult.Properties.Contains("mail"))
                 {
-                    result.Email = result2.Properties["mail"][0].ToString();
-                    result.DisplayName = result2.Properties.Contains("displayName") 
-                        ? result2.Properties["displayName"][0].ToString() 
+                    result.Email = userResult.Properties["mail"][0].ToString();
+                    result.DisplayName = userResult.Properties.Contains("displayName") 
+                        ? userResult.Properties["displayName"][0].ToString() 
                         : string.Empty;
                 }
             }

@@ -732,15 +732,15 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                     //get the security descriptor options
                     de.RefreshCache(new string[] { "ntSecurityDescriptor", "sAMAccountName" });
-                    ActiveDirectorySecurity be = de.ObjectSecurity;
+                    ActiveDirectorySecurity security = de.ObjectSecurity;
                     // This GUID is the schema ID of the member attribute. An empty GUID on a rule
                     // means the rule covers all properties.
-                    Guid AttributeGUID = new Guid("bf9679c0-0de6-11d0-a285-00aa003049e2");
-                    Guid AttributeGUID2 = Guid.Empty;
+                    Guid memberAttrGuid = new Guid("bf9679c0-0de6-11d0-a285-00aa003049e2");
+                    Guid allPropertiesGuid = Guid.Empty;
 
                     //iterate through the rules
                     AuthorizationRuleCollection rules =
-                        be.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount));
+                        security.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount));
 
                     foreach (ActiveDirectoryAccessRule rule in rules)
                     {
@@ -761,7 +761,7 @@ namespace ADGroupManagerWeb.Controllers.Api
                             // an allow rule grants access, a deny rule refuses it.
                             if ((rule.ActiveDirectoryRights & ActiveDirectoryRights.WriteProperty) != 0)
                             {
-                                if (rule.ObjectType == AttributeGUID || rule.ObjectType == AttributeGUID2)
+                                if (rule.ObjectType == memberAttrGuid || rule.ObjectType == allPropertiesGuid)
                                 {
                                     if (rule.AccessControlType == AccessControlType.Deny)
                                         return false;
@@ -1440,8 +1440,8 @@ namespace ADGroupManagerWeb.Controllers.Api
                 Dictionary<string, DOMAIN_CONTROLLER_INFO> dcCollection = new Dictionary<string, DOMAIN_CONTROLLER_INFO>();
 
                 //Get members from the directory entry object
-                List<string> members2 = DoGetGroupMembers((DirectoryEntry)groupPrincipal.GetUnderlyingObject());
-                _logger.LogDebug("Found " + members2.Count + " member/s.");
+                List<string> memberDNs = DoGetGroupMembers((DirectoryEntry)groupPrincipal.GetUnderlyingObject());
+                _logger.LogDebug("Found " + memberDNs.Count + " member/s.");
 
                 //get PG members
                 var groupSecurityId = groupPrincipal.Sid.Value;
@@ -1456,7 +1456,7 @@ namespace ADGroupManagerWeb.Controllers.Api
                     {
                         // For example, a SID ending in "-513" gives "513", which is then searched
                         // as primaryGroupID=513.
-                        members2.AddRange(GetPGMembers(groupSecurityIdParts[groupSecurityIdParts.Length - 1], loginData));
+                        memberDNs.AddRange(GetPGMembers(groupSecurityIdParts[groupSecurityIdParts.Length - 1], loginData));
                     }
                 }
                 else
@@ -1466,11 +1466,11 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 members.Clear();
 
-                _logger.LogDebug("Final count with PG members " + members2.Count + " member/s.");
-                foreach (string aMember in members2)
+                _logger.LogDebug("Final count with PG members " + memberDNs.Count + " member/s.");
+                foreach (string memberDN in memberDNs)
                 {
                     using (DirectoryEntry memberEntry = GetDirectoryEntry(loginData,
-                                                            $"LDAP://{loginData.DomainName}/{aMember.Replace("/", "\\/")}"))
+                                                            $"LDAP://{loginData.DomainName}/{memberDN.Replace("/", "\\/")}"))
                     {
                         try
                         {
@@ -1591,56 +1591,56 @@ namespace ADGroupManagerWeb.Controllers.Api
         /// <summary>
         /// Creates member object and resolves all available member object's properties
         /// </summary>
-        /// <param name="CurrentMemberDE"></param>
+        /// <param name="memberEntry"></param>
         /// <param name="dcCache"></param>
         /// <returns></returns>
-        private Member CreateMemberObject(DirectoryEntry CurrentMemberDE, Dictionary<string, DOMAIN_CONTROLLER_INFO> dcCache)
+        private Member CreateMemberObject(DirectoryEntry memberEntry, Dictionary<string, DOMAIN_CONTROLLER_INFO> dcCache)
         {
-            _logger.LogDebug("Collecting attributes from " + CurrentMemberDE.Path);
+            _logger.LogDebug("Collecting attributes from " + memberEntry.Path);
 
-            Member Member = null;
+            Member member = null;
 
             // Objects without cn give null and are dropped by the callers.
-            if (CurrentMemberDE.Properties.Contains("cn"))
+            if (memberEntry.Properties.Contains("cn"))
             {
-                Member = new Member();
-                Member.Type = "Unknown";
-                if (CurrentMemberDE.SchemaClassName.ToLower().Equals("user"))
+                member = new Member();
+                member.Type = "Unknown";
+                if (memberEntry.SchemaClassName.ToLower().Equals("user"))
                 {
-                    Member.Type = "User";
-                    if (CurrentMemberDE.Properties.Contains("primaryGroupID"))
-                        Member.PrimaryGroupID = Convert.ToInt32(CurrentMemberDE.Properties["primaryGroupID"][0]);
+                    member.Type = "User";
+                    if (memberEntry.Properties.Contains("primaryGroupID"))
+                        member.PrimaryGroupID = Convert.ToInt32(memberEntry.Properties["primaryGroupID"][0]);
                 }
-                if (CurrentMemberDE.SchemaClassName.ToLower().Equals("contact"))
-                    Member.Type = "Contact";
-                if (CurrentMemberDE.SchemaClassName.ToLower().Equals("group"))
-                    Member.Type = "Group";
-                if (CurrentMemberDE.SchemaClassName.ToLower().Equals("computer"))
-                    Member.Type = "Computer";
+                if (memberEntry.SchemaClassName.ToLower().Equals("contact"))
+                    member.Type = "Contact";
+                if (memberEntry.SchemaClassName.ToLower().Equals("group"))
+                    member.Type = "Group";
+                if (memberEntry.SchemaClassName.ToLower().Equals("computer"))
+                    member.Type = "Computer";
 
                 //Attempt to resolve FSPs
                 //For whatever reason account manager can't retrieve account object for FSPs.
-                if (CurrentMemberDE.SchemaClassName.ToLower().Equals("foreignsecurityprincipal"))
+                if (memberEntry.SchemaClassName.ToLower().Equals("foreignsecurityprincipal"))
                 {
-                    _logger.LogInformation(CurrentMemberDE.Path + " is a foreign security principal.");
+                    _logger.LogInformation(memberEntry.Path + " is a foreign security principal.");
 
                     try
                     {
                         //Get objectSid of the foreign security principal
-                        if (CurrentMemberDE.Properties.Contains("objectSid"))
+                        if (memberEntry.Properties.Contains("objectSid"))
                         {
                             System.Security.Principal.SecurityIdentifier fspSid = new(
-                                (byte[])CurrentMemberDE.Properties["objectSid"].Value, 0);
+                                (byte[])memberEntry.Properties["objectSid"].Value, 0);
 
                             ForeignSIDInfo result = SIDHelper.LookupAccountSid(fspSid, _logger);
 
                             if (string.IsNullOrEmpty(result.DomainName))
                             {
-                                _logger.LogInformation("Failed to do SID lookup for " + CurrentMemberDE.Path);
+                                _logger.LogInformation("Failed to do SID lookup for " + memberEntry.Path);
                                 return null;
                             }
 
-                            _logger.LogInformation(CurrentMemberDE.Path + " resolved to " + result.DomainName + "\\" + result.Name + " (" + result.Type + ")");
+                            _logger.LogInformation(memberEntry.Path + " resolved to " + result.DomainName + "\\" + result.Name + " (" + result.Type + ")");
 
                             //Guess with what we have
                             bool found = false;
@@ -1663,14 +1663,14 @@ namespace ADGroupManagerWeb.Controllers.Api
                                 _logger.LogInformation("Foreign domain controller (Address = " + foreignDCInfo.DomainControllerAddress + "; DNS Domain name = " + foreignDCInfo.DomainName + ")");
                                 _logger.LogInformation("LDAP path: " + ldapPath);
 
-                                using (DirectoryEntry erDe = new DirectoryEntry(ldapPath))
+                                using (DirectoryEntry foreignDomainEntry = new DirectoryEntry(ldapPath))
                                 {
-                                    using (DirectorySearcher ds5 = new DirectorySearcher(erDe))
+                                    using (DirectorySearcher searcher = new DirectorySearcher(foreignDomainEntry))
                                     {
-                                        ds5.PropertiesToLoad.Add("distinguishedName");
-                                        ds5.Filter = $"(objectSid={SIDHelper.SIDToString(fspSid, false)})";
+                                        searcher.PropertiesToLoad.Add("distinguishedName");
+                                        searcher.Filter = $"(objectSid={SIDHelper.SIDToString(fspSid, false)})";
 
-                                        using (SearchResultCollection allMatches = ds5.FindAll())
+                                        using (SearchResultCollection allMatches = searcher.FindAll())
                                         {
                                             if (allMatches.Count == 0)
                                             {
@@ -1687,7 +1687,7 @@ namespace ADGroupManagerWeb.Controllers.Api
                                                 // entry, so every attribute read below comes from
                                                 // the foreign domain. Type stays Unknown because the
                                                 // class checks above have already run.
-                                                CurrentMemberDE = allMatches[0].GetDirectoryEntry();
+                                                memberEntry = allMatches[0].GetDirectoryEntry();
                                                 found = true;
                                             }
                                         }
@@ -1702,34 +1702,34 @@ namespace ADGroupManagerWeb.Controllers.Api
                             //Still haven't found the object, gather what we have so far
                             if (!found)
                             {
-                                Member.DomainName = result.DomainName;
-                                Member.Name = result.Name;
+                                member.DomainName = result.DomainName;
+                                member.Name = result.Name;
 
-                                if (CurrentMemberDE.Properties.Contains("distinguishedName"))
+                                if (memberEntry.Properties.Contains("distinguishedName"))
                                 {
-                                    Member.DistinguishedName =
-                                        Convert.ToString(CurrentMemberDE.Properties["distinguishedName"].Value);
+                                    member.DistinguishedName =
+                                        Convert.ToString(memberEntry.Properties["distinguishedName"].Value);
                                 }
                                 else
                                 {
-                                    _logger.LogInformation(CurrentMemberDE.Path +
+                                    _logger.LogInformation(memberEntry.Path +
                                                            ": cannot read 'distinguishedName' attribute!");
                                     return null;
                                 }
 
                                 if (result.Type == ForeignSIDInfo.SidType.Computer)
-                                    Member.Type = "Computer";
+                                    member.Type = "Computer";
                                 else if (result.Type == ForeignSIDInfo.SidType.Group)
-                                    Member.Type = "Group";
+                                    member.Type = "Group";
                                 else if (result.Type == ForeignSIDInfo.SidType.User)
-                                    Member.Type = "User";
+                                    member.Type = "User";
 
-                                return Member;
+                                return member;
                             }
                         }
                         else
                         {
-                            _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'objectSid' attribute!");
+                            _logger.LogInformation(memberEntry.Path + ": cannot read 'objectSid' attribute!");
                         }
                     }
                     catch (Exception e)
@@ -1738,40 +1738,40 @@ namespace ADGroupManagerWeb.Controllers.Api
                     }
                 }
 
-                Member.Name = Convert.ToString(CurrentMemberDE.Properties["cn"].Value);
+                member.Name = Convert.ToString(memberEntry.Properties["cn"].Value);
 
-                if (CurrentMemberDE.Properties.Contains("distinguishedName"))
+                if (memberEntry.Properties.Contains("distinguishedName"))
                 {
-                    Member.DistinguishedName =
-                        Convert.ToString(CurrentMemberDE.Properties["distinguishedName"].Value);
-                    Member.DomainName = ADHelper.GetDomainNameFromDN(Member.DistinguishedName);
+                    member.DistinguishedName =
+                        Convert.ToString(memberEntry.Properties["distinguishedName"].Value);
+                    member.DomainName = ADHelper.GetDomainNameFromDN(member.DistinguishedName);
                 }
                 else
                 {
-                    _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'distinguishedName' attribute!");
+                    _logger.LogInformation(memberEntry.Path + ": cannot read 'distinguishedName' attribute!");
                     return null;
                 }
                 
-                if (Member.Type == "User" || Member.Type == "Computer")
+                if (member.Type == "User" || member.Type == "Computer")
                 {
-                    if (CurrentMemberDE.Properties.Contains("userAccountControl"))
+                    if (memberEntry.Properties.Contains("userAccountControl"))
                     {
-                        int userAccountControl = (int)CurrentMemberDE.Properties["userAccountControl"][0];
+                        int userAccountControl = (int)memberEntry.Properties["userAccountControl"][0];
                         //Calculate if account is/was disabled
                         var accountDisabled = userAccountControl & 0x0002;
                         if (Convert.ToBoolean(accountDisabled))
-                            Member.AccountDisabled = true;
+                            member.AccountDisabled = true;
                         else
-                            Member.AccountDisabled = false;
+                            member.AccountDisabled = false;
                     }
                 }
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("description"))
-                        Member.Description = Convert.ToString(CurrentMemberDE.Properties["description"].Value);
+                    if (memberEntry.Properties.Contains("description"))
+                        member.Description = Convert.ToString(memberEntry.Properties["description"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'description' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'description' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1780,10 +1780,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("displayName"))
-                        Member.DisplayName = Convert.ToString(CurrentMemberDE.Properties["displayName"].Value);
+                    if (memberEntry.Properties.Contains("displayName"))
+                        member.DisplayName = Convert.ToString(memberEntry.Properties["displayName"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'displayName' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'displayName' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1792,10 +1792,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("mail"))
-                        Member.Email = Convert.ToString(CurrentMemberDE.Properties["mail"].Value);
+                    if (memberEntry.Properties.Contains("mail"))
+                        member.Email = Convert.ToString(memberEntry.Properties["mail"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'mail' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'mail' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1803,14 +1803,14 @@ namespace ADGroupManagerWeb.Controllers.Api
                 }
 
                 //Get email from one of the proxyAddresses
-                if (string.IsNullOrEmpty(Member.Email))
+                if (string.IsNullOrEmpty(member.Email))
                 {
                     try
                     {
-                        if (CurrentMemberDE.Properties.Contains("proxyAddresses"))
+                        if (memberEntry.Properties.Contains("proxyAddresses"))
                         {
                             var proxyaddresses = string.Empty;
-                            foreach (object proxyAddress in CurrentMemberDE.Properties["proxyAddresses"])
+                            foreach (object proxyAddress in memberEntry.Properties["proxyAddresses"])
                             {
                                 if (Convert.ToString(proxyAddress).ToLower().StartsWith("smtp:"))
                                 {
@@ -1819,7 +1819,7 @@ namespace ADGroupManagerWeb.Controllers.Api
                                 }
                             }
 
-                            Member.Email = proxyaddresses;
+                            member.Email = proxyaddresses;
                         }
                     }
                     catch (Exception e)
@@ -1830,10 +1830,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("telephoneNumber"))
-                        Member.TelephoneNumber = Convert.ToString(CurrentMemberDE.Properties["telephoneNumber"].Value);
+                    if (memberEntry.Properties.Contains("telephoneNumber"))
+                        member.TelephoneNumber = Convert.ToString(memberEntry.Properties["telephoneNumber"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'telephoneNumber' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'telephoneNumber' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1842,10 +1842,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("title"))
-                        Member.JobTitle = Convert.ToString(CurrentMemberDE.Properties["title"].Value);
+                    if (memberEntry.Properties.Contains("title"))
+                        member.JobTitle = Convert.ToString(memberEntry.Properties["title"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'title' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'title' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1854,10 +1854,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("company"))
-                        Member.Company = Convert.ToString(CurrentMemberDE.Properties["company"].Value);
+                    if (memberEntry.Properties.Contains("company"))
+                        member.Company = Convert.ToString(memberEntry.Properties["company"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'company' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'company' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1866,10 +1866,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("givenName"))
-                        Member.FirstName = Convert.ToString(CurrentMemberDE.Properties["givenName"].Value);
+                    if (memberEntry.Properties.Contains("givenName"))
+                        member.FirstName = Convert.ToString(memberEntry.Properties["givenName"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'givenName' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'givenName' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1878,10 +1878,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("sn"))
-                        Member.LastName = Convert.ToString(CurrentMemberDE.Properties["sn"].Value);
+                    if (memberEntry.Properties.Contains("sn"))
+                        member.LastName = Convert.ToString(memberEntry.Properties["sn"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'sn' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'sn' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1890,10 +1890,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("department"))
-                        Member.Department = Convert.ToString(CurrentMemberDE.Properties["department"].Value);
+                    if (memberEntry.Properties.Contains("department"))
+                        member.Department = Convert.ToString(memberEntry.Properties["department"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'department' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'department' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1902,10 +1902,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("physicalDeliveryOfficeName"))
-                        Member.Office = Convert.ToString(CurrentMemberDE.Properties["physicalDeliveryOfficeName"].Value);
+                    if (memberEntry.Properties.Contains("physicalDeliveryOfficeName"))
+                        member.Office = Convert.ToString(memberEntry.Properties["physicalDeliveryOfficeName"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path +
+                        _logger.LogInformation(memberEntry.Path +
                                                ": cannot read 'physicalDeliveryOfficeName' attribute!");
                 }
                 catch (Exception e)
@@ -1915,10 +1915,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("manager"))
-                        Member.Manager = ADHelper.ProcessDN(Convert.ToString(CurrentMemberDE.Properties["manager"].Value));
+                    if (memberEntry.Properties.Contains("manager"))
+                        member.Manager = ADHelper.ProcessDN(Convert.ToString(memberEntry.Properties["manager"].Value));
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'manager' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'manager' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1927,10 +1927,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("division"))
-                        Member.Division = Convert.ToString(CurrentMemberDE.Properties["division"].Value);
+                    if (memberEntry.Properties.Contains("division"))
+                        member.Division = Convert.ToString(memberEntry.Properties["division"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'division' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'division' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1939,10 +1939,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("employeeID"))
-                        Member.EmployeeID = Convert.ToString(CurrentMemberDE.Properties["employeeID"].Value);
+                    if (memberEntry.Properties.Contains("employeeID"))
+                        member.EmployeeID = Convert.ToString(memberEntry.Properties["employeeID"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'employeeID' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'employeeID' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1951,10 +1951,10 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("employeeNumber"))
-                        Member.EmployeeNumber = Convert.ToString(CurrentMemberDE.Properties["employeeNumber"].Value);
+                    if (memberEntry.Properties.Contains("employeeNumber"))
+                        member.EmployeeNumber = Convert.ToString(memberEntry.Properties["employeeNumber"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'employeeNumber' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'employeeNumber' attribute!");
                 }
                 catch (Exception e)
                 {
@@ -1963,45 +1963,45 @@ namespace ADGroupManagerWeb.Controllers.Api
 
                 try
                 {
-                    if (CurrentMemberDE.Properties.Contains("sAMAccountName"))
-                        Member.Username = Convert.ToString(CurrentMemberDE.Properties["sAMAccountName"].Value);
+                    if (memberEntry.Properties.Contains("sAMAccountName"))
+                        member.Username = Convert.ToString(memberEntry.Properties["sAMAccountName"].Value);
                     else
-                        _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'sAMAccountName' attribute!");
+                        _logger.LogInformation(memberEntry.Path + ": cannot read 'sAMAccountName' attribute!");
                 }
                 catch (Exception e)
                 {
                     _logger.LogError(e, "Cannot read 'sAMAccountName' attribute!");
                 }
 
-                if (CurrentMemberDE.Properties.Contains("objectSid"))
+                if (memberEntry.Properties.Contains("objectSid"))
                 {
                     try
                     {
-                        Member.SID = new SecurityIdentifier((byte[])CurrentMemberDE.Properties["objectSid"][0], 0);
+                        member.SID = new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"][0], 0);
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError(ex, "Error getting SID for " + Member.DistinguishedName);
+                        _logger.LogError(ex, "Error getting SID for " + member.DistinguishedName);
                     }
                 }
 
-                if (CurrentMemberDE.Properties.Contains("objectGUID"))
+                if (memberEntry.Properties.Contains("objectGUID"))
                 {
                     try
                     {
-                        Member.GUIDValue = new Guid((byte[])CurrentMemberDE.Properties["objectGUID"][0]).ToString();
+                        member.GUIDValue = new Guid((byte[])memberEntry.Properties["objectGUID"][0]).ToString();
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError(ex, "Error getting objectGUID for " + Member.DistinguishedName);
+                        _logger.LogError(ex, "Error getting objectGUID for " + member.DistinguishedName);
                     }
                 }
 
-                return Member;
+                return member;
             }
 
-            _logger.LogInformation(CurrentMemberDE.Path + ": cannot read 'cn' attribute!");
-            return Member;
+            _logger.LogInformation(memberEntry.Path + ": cannot read 'cn' attribute!");
+            return member;
         }
 
         /// <summary>
