@@ -545,7 +545,7 @@ logListItemsAll = _dBContext.AuditDataLogs
 					// stored field name with case-sensitive array Contains, and it runs only when
 					// the editable flag is being changed, so hiding or making them unavailable is
 					// still allowed.
-					var cannotBeEditableFields = new[] { "name", "distinguishedName", "manager", "type", "domainName","name","distinguishedName", "groupType", "groupScope", "directMemberCount", "created", "modified", "managedBy" };
+					var cannotBeEditableFields = new[] { "name", "distinguishedName", "manager", "type", "domainName", "groupType", "groupScope", "directMemberCount", "created", "modified", "managedBy" };
 					if (cannotBeEditableFields.Contains(field.Name))
 					{
 						return BadRequest("This field cannot be made editable");
@@ -758,14 +758,12 @@ logListItemsAll = _dBContext.AuditDataLogs
 		/// </summary>
 		public IActionResult GetGroupFields([FromBody] DataManagerRequest dm) {
 			var result = _dBContext.Fields.Where(x => x.FieldType == "Group").ToList();
-			var totalCount = result.Count;
-			return Json(new { result = result, count = totalCount });
+			return Json(new { result = result, count = result.Count });
 		}
 
 		public IActionResult GetMemberFields([FromBody] DataManagerRequest dm) {
 			var result = _dBContext.Fields.Where(x => x.FieldType == "Member").ToList();
-			var totalCount = result.Count;
-			return Json(new { result = result, count = totalCount });
+			return Json(new { result = result, count = result.Count });
 		}
 
 		public IActionResult License() {
@@ -987,8 +985,7 @@ logListItemsAll = _dBContext.AuditDataLogs
 				}
 
 				await _dBContext.SaveChangesAsync();
-				var uiTextService = HttpContext.RequestServices.GetService<UITextService>();
-				uiTextService?.ClearCache();
+				_uiTextService.ClearCache();
 
 				TempData["Message"] = "All translations have been reset to defaults.";
 				return Ok(new { success = true });

@@ -167,9 +167,9 @@ namespace ADGroupManagerWeb.Controllers
             var managerData = new ManagerData(loginData.UserSamAccountName, loginData.UserSIDValue, _logger);
             var returnData = managerData.GetManagerData(loginData);
 
-            // Any non-zero code from GetManagerData counts as failure. The group-based requests
+            // Any code but OK from GetManagerData counts as failure. The group-based requests
             // are then dropped and the direct ones are still shown.
-            if (returnData != 0)
+            if (returnData != ManagerData.OK)
             {
                 _logger.LogWarning($"GetManagerData returned {returnData}");
                 return result;
@@ -246,7 +246,7 @@ namespace ADGroupManagerWeb.Controllers
 
                 // When the membership lookup fails, the method falls through to false, so the user
                 // is denied rather than granted.
-                if (returnData == 0)
+                if (returnData == ManagerData.OK)
                 {
                     // managerData.Memberships contains DistinguishedNames of groups the user belongs to.
                     // We compare case-insensitively.

@@ -20,14 +20,11 @@ namespace ADGroupManagerWeb.Helpers
                 return string.Empty;
             }
 
-            string name = nameDN;
             List<string> objectLocation = GetParts(nameDN);
             // Keeps everything after the first '=' of the first part, so "CN=Smith\, J,OU=Staff"
             // gives "Smith\, J" with the escape left in place. A part without '=' is returned
             // whole.
-            string objectName = objectLocation[0].Remove(0, objectLocation[0].IndexOf('=') + 1);
-            name = objectName;
-            return name;
+            return objectLocation[0].Remove(0, objectLocation[0].IndexOf('=') + 1);
         }
 
         /// <summary>

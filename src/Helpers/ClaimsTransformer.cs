@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using LoggerExtensions = Microsoft.Extensions.Logging.LoggerExtensions;
 
 namespace ADGroupManagerWeb.Helpers;
 
@@ -46,15 +45,15 @@ public class ClaimsTransformer : IClaimsTransformation
             // null-forgiving operator relies on that.
             var windowsPrincipal = isWindowsAuth ? new WindowsPrincipal(windowsIdentity!) : null;
 
-            LoggerExtensions.LogDebug(_logger, $"Checks if the user is an Administrator - {userIdentity!.Name}");
+            _logger.LogDebug($"Checks if the user is an Administrator - {userIdentity!.Name}");
 
             var administrationSettings = new AdministrationSettings();
-            LoggerExtensions.LogDebug(_logger, $"Using appsettings.json from - {GetAppSettingsPath()}");
+            _logger.LogDebug($"Using appsettings.json from - {GetAppSettingsPath()}");
             
             _configuration?.GetSection("Administration").Bind(administrationSettings);
             var jsonOut = ConfigurationHelper.GetAllConfigurationValues(_configuration?.GetSection("Administration"));
-            LoggerExtensions.LogDebug(_logger, $"Administration section - {jsonOut}");
-            LoggerExtensions.LogDebug(_logger, $"isWindowsAuth - {isWindowsAuth}");
+            _logger.LogDebug($"Administration section - {jsonOut}");
+            _logger.LogDebug($"isWindowsAuth - {isWindowsAuth}");
 
             if (administrationSettings.AdminUsers != null)
             {
@@ -63,7 +62,7 @@ public class ClaimsTransformer : IClaimsTransformation
                     if (userIdentity.Name.Equals(adminName, StringComparison.InvariantCultureIgnoreCase))
                     {
                         isAdministrator = true;
-                        LoggerExtensions.LogDebug(_logger, "User is Administrator by AdminUsers");
+                        _logger.LogDebug("User is Administrator by AdminUsers");
                         break;
                     }
                 }
@@ -82,13 +81,13 @@ public class ClaimsTransformer : IClaimsTransformation
                                 if (windowsPrincipal!.IsInRole(groupName))
                                 {
                                     isAdministrator = true;
-                                    LoggerExtensions.LogDebug(_logger, $"User is Administrator by AdminGroups, '{groupName}'");
+                                    _logger.LogDebug($"User is Administrator by AdminGroups, '{groupName}'");
                                     break;
                                 }
                             }
                             catch (NoMatchingPrincipalException ex)
                             {
-                                LoggerExtensions.LogError(_logger, ex, $"No groups found by name: {groupName}");
+                                _logger.LogError(ex, $"No groups found by name: {groupName}");
                             }
                         }
                     }
@@ -108,13 +107,13 @@ public class ClaimsTransformer : IClaimsTransformation
                             if (windowsPrincipal!.IsInRole(groupName))
                             {
                                 isAdministrator = true;
-                                LoggerExtensions.LogDebug(_logger, $"User is Administrator by AdminGroups, '{groupName}'");
+                                _logger.LogDebug($"User is Administrator by AdminGroups, '{groupName}'");
                                 break;
                             }
                         }
                         catch (NoMatchingPrincipalException ex)
                         {
-                            LoggerExtensions.LogError(_logger, ex, $"No groups found by name: {groupName}");
+                            _logger.LogError(ex, $"No groups found by name: {groupName}");
                         }
                     }
                 }
@@ -132,7 +131,7 @@ public class ClaimsTransformer : IClaimsTransformation
                         if (groupSidClaims.Contains(adminGroup, StringComparer.OrdinalIgnoreCase))
                         {
                             isAdministrator = true;
-                            LoggerExtensions.LogDebug(_logger, $"User is Administrator by AdminGroups, '{adminGroup}'");
+                            _logger.LogDebug($"User is Administrator by AdminGroups, '{adminGroup}'");
                             break;
                         }
                     }
@@ -141,12 +140,12 @@ public class ClaimsTransformer : IClaimsTransformation
 
             if (isAdministrator)
             {
-                LoggerExtensions.LogDebug(_logger, "Adding 'Admin' role claim");
+                _logger.LogDebug("Adding 'Admin' role claim");
                 roleClaimList.Add(new Claim(ClaimTypes.Role, "ADGMAdmin"));
             }
             else
             {
-                LoggerExtensions.LogDebug(_logger, "Adding 'User' role claim");
+                _logger.LogDebug("Adding 'User' role claim");
                 roleClaimList.Add(new Claim(ClaimTypes.Role, "User"));
             }
 
@@ -161,10 +160,6 @@ public class ClaimsTransformer : IClaimsTransformation
 
     private string GetAppSettingsPath()
     {
-        var basePath = _hostEnvironment.ContentRootPath;
-        
-        string appSettingsPath = Path.Combine(basePath, "appsettings.json");
-        
-        return appSettingsPath;
+        return Path.Combine(_hostEnvironment.ContentRootPath, "appsettings.json");
     }
 }

@@ -183,8 +183,7 @@ public class ManagerData
 
             // FindOne returns null when no group matches; the resulting exception is wrapped and
             // rethrown.
-            string groupDN = searcher.FindOne().Properties["distinguishedName"][0].ToString();
-            return groupDN;
+            return searcher.FindOne().Properties["distinguishedName"][0].ToString();
         }
         catch (Exception ex)
         {

@@ -97,7 +97,7 @@ namespace ADGroupManagerWeb.ViewComponents
 
                 // Only a result of 0 lets the memberships be used; any other value counts no
                 // group-managed requests.
-                if (groupAssignmentCheck == 0)
+                if (groupAssignmentCheck == ManagerData.OK)
                 {
                     // Get all pending requests for group managers
                     var groupRequests = await _dbContext.GroupAccessRequests

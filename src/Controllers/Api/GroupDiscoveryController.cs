@@ -85,9 +85,8 @@ namespace ADGroupManagerWeb.Controllers.Api
         {
             var result = new List<DiscoverableGroup>();
             var manager = new ManagerData(loginData.UserSamAccountName, loginData.UserSIDValue, _logger);
-            var managerErr = -100;
-            managerErr = manager.GetManagerData(loginData);
-            if (managerErr != 0)
+            var managerErr = manager.GetManagerData(loginData);
+            if (managerErr != ManagerData.OK)
             {
                 _logger.LogWarning($"GetManagerData returned {managerErr}");
             }
@@ -524,8 +523,7 @@ namespace ADGroupManagerWeb.Controllers.Api
                         using (var managerEntry = GetDirectoryEntry(loginData, "LDAP://" + loginData.DomainName + "/" + managerDN.Replace("/", "\\/")))
                         {
                             // Check if manager is a group
-                            bool isGroup = managerEntry.SchemaClassName.Equals("group", StringComparison.OrdinalIgnoreCase);
-                            managerInfo.IsGroup = isGroup;
+                            managerInfo.IsGroup = managerEntry.SchemaClassName.Equals("group", StringComparison.OrdinalIgnoreCase);
                             managerInfo.DistinguishedName = managerDN;
 
                             // Get display name

@@ -189,7 +189,7 @@ namespace ADGroupManagerWeb.Controllers.Api
         /// </summary>
         public static string GetGroupType(int groupType)
         {
-            return (groupType & 0x80000000) != 0 ? "Security" : "Distribution";
+            return (groupType & (int)ADSGroupTypeEnum.SecurityGroup) != 0 ? "Security" : "Distribution";
         }
 
         /// <summary>
@@ -198,12 +198,12 @@ namespace ADGroupManagerWeb.Controllers.Api
         /// </summary>
         public static string GetGroupScope(int groupType)
         {
-            return (groupType & 0x7FFFFFFF) switch
+            return (groupType & ~(int)ADSGroupTypeEnum.SecurityGroup) switch
             {
                 0x00000001 => "Builtin",
-                0x00000002 => "Global",
-                0x00000004 => "Domain Local",
-                0x00000008 => "Universal",
+                (int)ADSGroupScopeEnum.GlobalGroup => "Global",
+                (int)ADSGroupScopeEnum.DomainLocalGroup => "Domain Local",
+                (int)ADSGroupScopeEnum.UniversalGroup => "Universal",
                 _ => "Unknown"
             };
         }

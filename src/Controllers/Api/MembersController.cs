@@ -238,15 +238,13 @@ namespace ADGroupManagerWeb.Controllers.Api
                                 var isEnabled = user.Enabled;
                                 if (isEnabled.HasValue)
                                 {
-                                    isEnabled = user.Enabled;
                                     accountStatus = isEnabled.Value ? "Enabled" : "Disabled";
                                 }
 
                                 ChangeLogEntry(loggingChanges, field.DisplayName, accountStatus, value.AccountStatusText);
                                 // The account state is set from AccountDisabled. AccountStatusText
                                 // is used only for the audit entry.
-                                var enabled = value.AccountDisabled;
-                                user.Enabled = !enabled;
+                                user.Enabled = !value.AccountDisabled;
                             }
                             if (field.Name.Equals("firstName"))
                             {
@@ -2052,10 +2050,8 @@ namespace ADGroupManagerWeb.Controllers.Api
                     {
                         try
                         {
-                            Principal principal = null;
-                            
                             // Try SamAccountName first, then UPN
-                            principal = UserPrincipal.FindByIdentity(ctx, IdentityType.SamAccountName, username);
+                            Principal principal = UserPrincipal.FindByIdentity(ctx, IdentityType.SamAccountName, username);
                             
                             if (principal == null)
                             {

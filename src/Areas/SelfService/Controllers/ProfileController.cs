@@ -79,9 +79,9 @@ namespace ADGroupManagerWeb.Areas.SelfService.Controllers
         {
             ViewData["AppTitle"] = _uiTextService.GetText("branding.app_title");
             ViewData["Tagline"] = _uiTextService.GetText("branding.tagline");
-            var bgColorGradient = _uiTextService.GetText("branding.bg_color");
-            if (!string.IsNullOrEmpty(bgColorGradient))
-                ViewData["BGColor"] = "background-color: " + bgColorGradient + " !important;";
+            var bgColor = _uiTextService.GetText("branding.bg_color");
+            if (!string.IsNullOrEmpty(bgColor))
+                ViewData["BGColor"] = "background-color: " + bgColor + " !important;";
             ViewData["Footer"] = _uiTextService.GetText("branding.footer");
             ViewData["Logo"] = _uiTextService.GetText("branding.logo_small");
             ViewData["AllGroupsInfoText"] = _uiTextService.GetText("branding.info_text");
